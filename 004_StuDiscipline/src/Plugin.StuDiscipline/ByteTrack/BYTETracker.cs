@@ -1,0 +1,9 @@
+namespace Plugin.StuDiscipline.ByteTrack;
+
+public enum STrackState
+{
+    New,
+    Tracked,
+    Lost,
+    Removed
+}

@@ -1,0 +1,7 @@
+namespace Plugin.StuDiscipline.Models;
+
+public enum MoveEventType
+{
+    WARNING,
+    CLEAR
+}

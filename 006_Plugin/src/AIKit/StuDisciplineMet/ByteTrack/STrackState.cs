@@ -1,0 +1,9 @@
+namespace brivezo.ai.StuDisciplineMet.ByteTrack;
+
+public enum STrackState
+{
+    New,
+    Tracked,
+    Lost,
+    Removed
+}

@@ -1,0 +1,7 @@
+namespace brivezo.ai.StuDisciplineMet;
+
+public enum MoveEventType
+{
+    WARNING,
+    CLEAR
+}
