@@ -1,0 +1,10 @@
+namespace PELBEZA.Avalonia.MessageBox;
+
+public enum NotificationPosition
+{
+    TopLeft,
+    TopRight,
+    BottomLeft,
+    BottomRight,
+    TopCenter
+}

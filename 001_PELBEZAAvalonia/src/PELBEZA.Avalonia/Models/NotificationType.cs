@@ -1,0 +1,9 @@
+namespace PELBEZA.Avalonia.Models;
+
+public enum NotificationType
+{
+    Info,
+    Success,
+    Warning,
+    Error
+}
