@@ -139,3 +139,51 @@ public class UtilsTests
         Assert.False(NetWorkHelper.IsConnected_Wlan("no-such-host.invalid"));
     }
 }
+
+public class LogUploadTests
+{
+    static string LogFile(string text)
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    static Task<bool> Upload(BugReportService.BugReportServer server, string service, string file)
+    {
+        LogUploadService.ServiceBaseUrl = server.BaseUrl;
+        return LogUploadService.UploadLogAsync("app-1", "5551234", service, file, "13800000000", "crash", "camera froze", "2026-12-10 10:00");
+    }
+
+    [Fact]
+    public async Task UploadLogAsync_SendsFileAndReport()
+    {
+        using var server = new BugReportService.BugReportServer();
+        var file = LogFile("log contents");
+
+        Assert.True(await Upload(server, "desk-cam", file));
+
+        var upload = Assert.Single(server.Uploads);
+        Assert.Equal(File.ReadAllBytes(file), upload.Value.Body);
+        Assert.EndsWith(".zip", upload.Key);
+        var report = Assert.Single(server.Reports);
+        Assert.Equal(("5551234", "desk-cam", "crash", "camera froze", upload.Key),
+            (report["cid"], report["service"], report["issue_type"], report["description"], report["object_key"]));
+    }
+
+    [Fact]
+    public async Task UploadLogAsync_FalseWhenAStepFails()
+    {
+        using var server = new BugReportService.BugReportServer();
+        var file = LogFile("log contents");
+
+        Assert.False(await Upload(server, "", file));                        // prefetch: code 1001
+        server.PutUrlLifetime = TimeSpan.Zero;
+        Assert.False(await Upload(server, "desk-cam", file));                // PUT: 403
+        server.PutUrlLifetime = TimeSpan.FromMinutes(1);
+        server.UploadLifetime = TimeSpan.Zero;
+        Assert.False(await Upload(server, "desk-cam", file));                // report: code 1002
+        Assert.Single(server.Uploads);
+        Assert.Empty(server.Reports);
+    }
+}

@@ -12,6 +12,9 @@ namespace brivezo.utils
             Timeout = TimeSpan.FromSeconds(30)
         };
 
+        // 日志上报服务地址（两个接口都基于此地址）
+        public static string ServiceBaseUrl { get; set; } = "https://wap.service.example";
+
         private static string GetStringMd5(string input)
         {
             using var md5 = System.Security.Cryptography.MD5.Create();
@@ -38,7 +41,7 @@ namespace brivezo.utils
             try
             {
                 // ========== 第1步：获取预签名 URL ==========
-                var prefetchUrl = "https://wap.service.example/ai/file/device/prefetch/put";
+                var prefetchUrl = $"{ServiceBaseUrl}/ai/file/device/prefetch/put";
                 var prefetchRequest = new
                 {
                     service,
@@ -75,7 +78,7 @@ namespace brivezo.utils
                 }
 
                 // ========== 第3步：提交日志上报 ==========
-                var reportUrl = "https://wap.service.example/ai/bugs/report/create";
+                var reportUrl = $"{ServiceBaseUrl}/ai/bugs/report/create";
                 var reportRequest = new
                 {
                     cid,
