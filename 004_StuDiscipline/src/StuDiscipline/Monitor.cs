@@ -41,8 +41,8 @@ public class Monitor : IDisposable
     {
         _detector = new HeadDetector(modelXml);
         _tracker = new ByteTracker(
-            highThresh: 0.45f,
-            lowThresh: 0.10f,
+            trackThresh: 0.45f,
+            minConf: 0.10f,
             matchThresh: 0.80f,
             trackBuffer: 25,
             frameRate: 30);

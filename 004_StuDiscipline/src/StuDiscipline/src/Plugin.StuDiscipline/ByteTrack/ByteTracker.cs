@@ -255,12 +255,12 @@ public class ByteTracker
         {
             var bbox = track.GetOutputBbox();
             result.Add(new TrackOutput(
-                TrackId: track.TrackId,
-                X1: bbox[0], Y1: bbox[1],
-                X2: bbox[2], Y2: bbox[3],
-                Confidence: track.Conf,
-                ClassId: 0, // person
-                InternalId: track.InternalId
+                id: track.TrackId,
+                x1: bbox[0], y1: bbox[1],
+                x2: bbox[2], y2: bbox[3],
+                conf: track.Conf,
+                classId: 0, // person
+                internalId: track.InternalId
             ));
         }
 

@@ -1,9 +1,0 @@
-namespace Plugin.StuDiscipline.ByteTrack;
-
-public enum STrackState
-{
-    New,
-    Tracked,
-    Lost,
-    Removed
-}
