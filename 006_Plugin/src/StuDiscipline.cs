@@ -115,7 +115,7 @@ public class StuDiscipline
         if (image == null) return new(false, null);
         byte[] bgr = ExtractBgr(image); // 3 通道 H*W
         var r = _engine.ProcessFrame(bgr, image.Width, image.Height, -1);
-        if (r.Events.Exists(x => x.Type == MoveEventType.Cross))
+        if (r.Events.Exists(x => x.Type == MoveEventType.WARNING))
         {
             ResultStuResult = 1;
         }
@@ -184,7 +184,7 @@ public class StuDiscipline
     {
         LogHelper.LogInfo("Create Studic Det");
         _engine = new StuDisciplineEngine();
-        if (!_engine.IsSuported(HardwareCapability.cpu)) return;
+        if (!_engine.IsSuported(HardwareCapability.CPU)) return;
       
         string varDamoYoloPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "damoyolo_head_ov.xml");
         IsInited = _engine.Init(varDamoYoloPath);
