@@ -179,8 +179,8 @@ namespace brivezo.video
                     // 读取前景（水印）UV分量
                     int finalbgUOffset = bgUOffset + uvX;
                     int finalbgVOffset = bgVOffset + uvX;
-                    int finalUPos = uPlaneOffset + uvIndex;
-                    int finalVPos = vPlaneOffset + uvIndex;
+                    int finalUPos = uvPos + uvIndex;
+                    int finalVPos = vPos + uvIndex;
                     int fgU = uvBuffer[finalUPos];
                     int fgV = uvBuffer[finalVPos];
 
