@@ -47,7 +47,7 @@ done
 # Native stand-ins (stubs/<Name>/ with a CMakeLists.txt each).
 for d in "$root"/stubs/*/; do
   [ -e "$d/CMakeLists.txt" ] || continue
-  b="$cache/build-$(basename "$d")"
+  b="$root/build/cmake-$(basename "$d")"
   cmake -S "$d" -B "$b" -DCMAKE_BUILD_TYPE=Release >/dev/null
   cmake --build "$b" >/dev/null
   cp "$b"/lib*.so "$native/"
