@@ -191,5 +191,13 @@ public class VideoTests
         Assert.True(frame[u + chromaRow * (w / 2) + 7] > 200, "blue logo rows carry blue chroma");
         Assert.Equal(128, frame[u + (h / 2 - 1) * (w / 2) + 7]);
         Assert.Equal(128, frame[v + 0]);
+
+        // a red logo stays red: its V (284) is clamped, not wrapped to green
+        using var red = new SKBitmap(4, 4, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+        red.Erase(SKColors.Red);
+        using var redPng = red.Encode(SKEncodedImageFormat.Png, 100);
+        frame = I420(w, h, 50, 128, 128);
+        WatermarkLoaderSkia.AddWaterMarkI420(frame, w, h, WatermarkLoaderSkia.LoadFromFile(redPng.AsStream()));
+        Assert.True(frame[v + (h - 12 - 4) / 2 * (w / 2) + 6] > 200, "red logo carries red chroma");
     }
 }

@@ -28,6 +28,7 @@ public unsafe partial class CameraCaptureService
 
         AVFormatContext* formatContext = ffmpeg.avformat_alloc_context();
         SetupInterruptCallback(formatContext);
+        formatContext->flags |= ffmpeg.AVFMT_FLAG_NONBLOCK;
 
         AVDictionary* options = null;
         ffmpeg.av_dict_set(&options, "video_size", $"{width}x{height}", 0);

@@ -620,6 +620,7 @@ public unsafe partial class CameraCaptureService : IDisposable
         try
         {
             EndFFmpegOperation();
+            CleanupDecoderResources();
             AVFormatContext* formatContext = _formatContext;
             _formatContext = null;
             if (formatContext != null)
@@ -637,7 +638,6 @@ public unsafe partial class CameraCaptureService : IDisposable
                 }
             }
             ReleaseInterruptCallback();
-            CleanupDecoderResources();
         }
         catch (Exception ex)
         {

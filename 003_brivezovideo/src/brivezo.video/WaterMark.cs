@@ -99,8 +99,8 @@ namespace brivezo.video
                             vSum += (int)(0.615 * r - 0.515 * g - 0.100 * b + 128);
                         }
                     }
-                    yuv420Buffer[yPlaneSize + y * uvPlaneWidth + x] = (byte)(uSum / 4);
-                    yuv420Buffer[yPlaneSize + uvPlaneSize + y * uvPlaneWidth + x] = (byte)(vSum / 4);
+                    yuv420Buffer[yPlaneSize + y * uvPlaneWidth + x] = (byte)Math.Clamp(uSum / 4, 0, 255);
+                    yuv420Buffer[yPlaneSize + uvPlaneSize + y * uvPlaneWidth + x] = (byte)Math.Clamp(vSum / 4, 0, 255);
                 }
             }
 

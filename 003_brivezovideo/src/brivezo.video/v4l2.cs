@@ -302,7 +302,7 @@ namespace brivezo.video
                                 if (fpsInfo.type == V4L2_FRMIVAL_TYPE_DISCRETE)
                                 {
                                     var fps = fpsInfo.discrete_den > 0 ? (float)fpsInfo.discrete_den / (float)fpsInfo.discrete_num : 0f;
-                                    fpsValid = (int)Math.Round(fps) >= 20;
+                                    fpsValid = (int)Math.Round(fps) >= 20 || (fpsIndex > 0 && fpsValid);
                                 }
                                 fpsIndex++;
                             }
@@ -360,7 +360,7 @@ namespace brivezo.video
                 "NV12" => "nv12",
                 "NV21" => "nv21",
                 "MJPG" => "mjpeg",
-                "JPEG" => "jpeg",
+                "JPEG" => "mjpeg",
                 "H264" => "h264",
                 "BGR3" => "bgr24",
                 "RGB3" => "rgb24",
