@@ -104,10 +104,15 @@ public class StuDisciplineEngineTests
         Assert.Equal(3, result.FrameIndex);
         Assert.Equal(first.Heads[0].TrackId, Assert.Single(result.Heads).TrackId);
 
-        engine.Reset();
-        var again = engine.ProcessFrame(Frames.Bgr(320, 240, 100, 60, 40), 320, 240);
+        var events = new List<MoveEvent>();
+        engine.MoveDetected += (_, e) => events.Add(e);
+        engine.Reset();                                   // the next video: its head sits still elsewhere
+        var again = engine.ProcessFrame(Frames.Bgr(320, 240, 220, 150, 40), 320, 240);
         Assert.Equal(1, again.FrameIndex);
         Assert.Equal(0, Assert.Single(again.Heads).TrackId);
+        for (int i = 0; i < 5; i++)
+            engine.ProcessFrame(Frames.Bgr(320, 240, 220, 150, 40), 320, 240);
+        Assert.Empty(events);
 
         engine.Reset();
         var (none, empty) = await engine.PredictAsync(new PredictionRequest { SKImg = Frames.Bitmap(320, 240, 0, 0, 0) });

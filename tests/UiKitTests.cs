@@ -26,7 +26,7 @@ public class UiKitTests
 {
     static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(UiTestApp));
 
-    static Task Ui(Func<Task> action) => Session.Dispatch(action, CancellationToken.None);
+    static Task Ui(Func<Task> action) => Session.Dispatch(async () => { await action(); return true; }, CancellationToken.None);
 
     static async Task WaitFor(Func<bool> condition, int ms = 5000)
     {
@@ -80,16 +80,30 @@ public class UiKitTests
     }
 
     [Fact]
-    public Task NotificationCard_PressCopiesMessage() => Ui(async () =>
+    public Task NotificationCard_PressCopiesMessageOnlyWhenEnabled() => Ui(async () =>
     {
         var card = new NotificationCard { DataContext = new NotificationItem("copy me", NotificationType.Warning) };
         var window = new Window { Content = card, Width = 360, Height = 100 };
         window.Show();
-        window.MouseDown(new Point(50, 30), MouseButton.Left);
-        window.MouseUp(new Point(50, 30), MouseButton.Left);
-        await Task.Delay(50);
-        Assert.Equal("copy me", await window.Clipboard!.TryGetTextAsync());
-        window.Close();
+        await window.Clipboard!.SetTextAsync("before");
+        async Task<string?> Press(bool enabled)
+        {
+            NotificationHost.Instance.Options.EnableClickToCopy = enabled;
+            window.MouseDown(new Point(50, 30), MouseButton.Left);
+            window.MouseUp(new Point(50, 30), MouseButton.Left);
+            await Task.Delay(50);
+            return await window.Clipboard!.TryGetTextAsync();
+        }
+        try
+        {
+            Assert.Equal("before", await Press(false));
+            Assert.Equal("copy me", await Press(true));
+        }
+        finally
+        {
+            NotificationHost.Instance.Options.EnableClickToCopy = true;
+            window.Close();
+        }
     });
 
     static WriteableBitmap Render(Control control, int w, int h)

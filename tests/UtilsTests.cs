@@ -96,8 +96,7 @@ public class UtilsTests
         using var image = SixLabors.ImageSharp.Image.Load(gif);
         Assert.Equal(3, image.Frames.Count);
         Assert.Equal((64, 48), (image.Width, image.Height));
-        Assert.Equal(25, image.Frames[1].Metadata.GetGifMetadata().FrameDelay);
-        Assert.Equal(25, image.Frames[2].Metadata.GetGifMetadata().FrameDelay);
+        Assert.All(image.Frames, f => Assert.Equal(25, f.Metadata.GetGifMetadata().FrameDelay));
         Assert.Null(helper.CreateGifFromBytes("", 25));
     }
 

@@ -39,8 +39,8 @@ public class GifMakerTests
     {
         var path = TempGif();
         var ramp = Enumerable.Range(0, 16 * 16).SelectMany(i => new[] { (byte)i, (byte)(255 - i), (byte)(i / 2), (byte)255 }).ToArray();
-        using (var gif = new GifMaker(path, 16, 16, 10))
-            gif.WriteFrame(ramp, bitDepth: 1, dither: true);
+        using (var gif = new GifMaker(path, 16, 16, 10, bitDepth: 1, dither: true))
+            gif.WriteFrame(ramp);
 
         using var image = Image.Load<Rgba32>(path);
         var colours = new HashSet<Rgba32>();
@@ -128,8 +128,14 @@ public class RvsStreamerTests
         SDK_OnAUDIOCOLLECTFLAGNOTIFY += onAudio;
         try
         {
+            var open = (EN_RVS_STREAMER_VIDEO_TYPE.E_RVS_STREAMER_VIDEO_TYPE_H264, EN_RVS_STREAMER_MEDIA_COLLECT_FLAG.E_RVS_STREAMER_MEDIA_COLLECT_OPEN);
+            Rvs_Streamer_Destroy();
+            RVSSDK_Media_Init(640, 480, 4, true, false);                  // camera only: no audio collection
+            Assert.Equal(new[] { open }, video);
+            Assert.Empty(audio);
+
             RVSSDK_Media_Init(640, 480, 4, true, true);
-            Assert.Equal(new[] { (EN_RVS_STREAMER_VIDEO_TYPE.E_RVS_STREAMER_VIDEO_TYPE_H264, EN_RVS_STREAMER_MEDIA_COLLECT_FLAG.E_RVS_STREAMER_MEDIA_COLLECT_OPEN) }, video);
+            Assert.Equal(new[] { open, open }, video);
             Assert.Equal(new[] { EN_RVS_STREAMER_MEDIA_COLLECT_FLAG.E_RVS_STREAMER_MEDIA_COLLECT_OPEN }, audio);
         }
         finally

@@ -1,6 +1,7 @@
 /* Stand-in for the vendor's native live-streaming SDK (NativeSDK) and its cloud, which cannot be had
  * here. It exports the functions valrolia.Rvs_Streamer calls, keeps every callback and setting it is
- * given, and answers a login at once as if the cloud had accepted it. Nothing leaves this process. */
+ * given, and answers a login at once as if the cloud had accepted it. Media written to it is dropped:
+ * nothing leaves this process. */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -20,6 +21,10 @@ typedef struct { unsigned int run, record, time_zone, echo, wlan, sound, object,
 typedef struct { fn audio, video; } rev_callback;
 typedef struct { fn callbacks[16]; } cmd_callback;
 typedef struct { fn start, stop, alarm_out, buzzer; } motion_callback;
+/* ST_RVS_STREAMER_DETECT_SETTING and ST_RVS_STREAMER_TIMERECORD_SETTING: a schedule and one value */
+typedef struct { uint32_t seq; int32_t enable; char res[3]; uint32_t start, end, week_flag, value; } schedule;
+
+enum { MOTION, SOUND, BEHAVIOR, RECORD, SCHEDULE_KINDS, MAX_CAMERAS = 8, MAX_SCHEDULES = 32 };
 
 static struct {
     char work_path[512], cache_path[512], app_version[64], company_id[128], app_id[128], symbol[128];
@@ -37,6 +42,9 @@ static struct {
     stream_info stream;
     camera_capacity camera;
     mic_info mic;
+    unsigned int sound_detect_flag, sound_detect_db, behavior_detect_flag, memory_push_flag;
+    unsigned int schedule_count[SCHEDULE_KINDS][MAX_CAMERAS];
+    schedule schedules[SCHEDULE_KINDS][MAX_CAMERAS][MAX_SCHEDULES];
 } sdk;
 
 static void copy(char *dst, size_t size, const char *src) {
@@ -118,11 +126,76 @@ int Rvs_Streamer_Media_SetVideoEncoderCallback(fn create, fn encode, fn destroy)
     sdk.encoder[0] = create; sdk.encoder[1] = encode; sdk.encoder[2] = destroy; return 0;
 }
 
-/* Collection opens: the video callback is told the stream's video type, the audio callback its mic. */
+/* Collection opens for what was set up: a camera's callback is told the stream's video type, a mic's its mic. */
 int Rvs_Streamer_Media_Start(void) {
-    if (sdk.av.video_flag) sdk.av.video_flag(0, 0, sdk.stream.video_type, 1);
-    if (sdk.av.audio_flag) sdk.av.audio_flag(0, 1);
+    if (sdk.camera_count && sdk.av.video_flag) sdk.av.video_flag(0, 0, sdk.stream.video_type, 1);
+    if (sdk.mic_count && sdk.av.audio_flag) sdk.av.audio_flag(0, 1);
     return 0;
+}
+
+int Add(int a, int b) { return a + b; }
+uint32_t Rvs_Streamer_GetSymbol(const char **symbol) { *symbol = sdk.symbol; return 0; }
+
+/* Logging out ends the login: the callback is told it is disconnected. */
+int Rvs_Streamer_Logout(void) {
+    if (sdk.callback.login) sdk.callback.login(3, 0, 0);
+    return 0;
+}
+
+/* There is no cloud to send media, custom data or notices to: what is written is taken and dropped. */
+int Rvs_Streamer_Media_WriteVideoData(uint32_t cam, uint32_t stream, const uint8_t *data, uint32_t len,
+                                      uint32_t timestamp, int key_frame) {
+    (void)cam; (void)stream; (void)data; (void)len; (void)timestamp; (void)key_frame; return 0;
+}
+int Rvs_Streamer_Media_WriteRawData(uint32_t cam, uint32_t stream, const uint8_t *data, uint32_t len, uint32_t timestamp) {
+    (void)cam; (void)stream; (void)data; (void)len; (void)timestamp; return 0;
+}
+int Rvs_Streamer_Media_WriteAudioData(uint32_t mic, const uint8_t *data, uint32_t len, uint32_t timestamp) {
+    (void)mic; (void)data; (void)len; (void)timestamp; return 0;
+}
+int Rvs_Streamer_Media_AddWatermark(uint32_t cam, uint32_t stream, const uint8_t *format) {
+    (void)cam; (void)stream; (void)format; return 0;
+}
+uint32_t Rvs_Streamer_Cmd_SendCustomData(uint64_t cid, const char *data, uint32_t len) { (void)cid; (void)data; (void)len; return 0; }
+int Rvs_Streamer_PushEgrNotice(void) { return 0; }
+int Rvs_Streamer_ClearHistoryRecord(void) { return 0; }
+int Rvs_Streamer_SetOsVersion(const char *version) { (void)version; return 0; }
+int Rvs_Streamer_SetDeviceAbility(int ability) { (void)ability; return 0; }
+
+/* No value-added service and no notice attachments here. */
+int Rvs_BHaveService(int type) { (void)type; return 0; }
+int Rvs_Streamer_Cmd_GetAttachmentPath(const char *notice_id, const char **path) { (void)notice_id; (void)path; return -1; }
+
+int Rvs_SysSetMemoryPushFlag(uint32_t flag) { sdk.memory_push_flag = flag; return 0; }
+uint32_t Rvs_SysGetMemoryPushFlag(void) { return sdk.memory_push_flag; }
+int Rvs_Streamer_SetSoundDetectFlag(uint32_t flag) { sdk.sound_detect_flag = flag; return 0; }
+int Rvs_Streamer_GetSoundDetectFlag(uint32_t *flag) { *flag = sdk.sound_detect_flag; return 0; }
+int Rvs_Streamer_SetSoundDetectDb(uint32_t db) { sdk.sound_detect_db = db; return 0; }
+int Rvs_Streamer_GetSoundDetectDb(uint32_t *db) { *db = sdk.sound_detect_db; return 0; }
+int Rvs_Streamer_SetBehaviorDetectFlag(uint32_t flag) { sdk.behavior_detect_flag = flag; return 0; }
+int Rvs_Streamer_GetBehaviorDetectFlag(uint32_t *flag) { *flag = sdk.behavior_detect_flag; return 0; }
+
+/* Each camera keeps the schedules last set for it, up to the stand-in's room. */
+static int set_schedules(int kind, uint32_t cam, uint32_t count, const schedule *values) {
+    if (cam >= MAX_CAMERAS || count > MAX_SCHEDULES) return -1;
+    sdk.schedule_count[kind][cam] = count;
+    if (count) memcpy(sdk.schedules[kind][cam], values, count * sizeof(schedule));
+    return 0;
+}
+static int get_schedules(int kind, uint32_t cam, uint32_t *count, schedule *values) {
+    *count = cam < MAX_CAMERAS ? sdk.schedule_count[kind][cam] : 0;
+    if (*count && values) memcpy(values, sdk.schedules[kind][cam], *count * sizeof(schedule));
+    return 0;
+}
+int Rvs_Streamer_Media_SetMotionDetectSettings(uint32_t cam, uint32_t count, const schedule *v) { return set_schedules(MOTION, cam, count, v); }
+int Rvs_Streamer_Media_GetMotionDetectSettings(uint32_t cam, uint32_t *count, schedule *v) { return get_schedules(MOTION, cam, count, v); }
+int Rvs_Streamer_Media_SetSoundDetectSettings(uint32_t cam, uint32_t count, const schedule *v) { return set_schedules(SOUND, cam, count, v); }
+int Rvs_Streamer_Media_GetSoundDetectSettings(uint32_t cam, uint32_t *count, schedule *v) { return get_schedules(SOUND, cam, count, v); }
+int Rvs_Streamer_Media_SetBehaviorDetectSettings(uint32_t cam, uint32_t count, const schedule *v) { return set_schedules(BEHAVIOR, cam, count, v); }
+int Rvs_Streamer_Media_GetBehaviorDetectSettings(uint32_t cam, uint32_t *count, schedule *v) { return get_schedules(BEHAVIOR, cam, count, v); }
+int Rvs_Streamer_Media_SetScheduleRecordSettings(uint32_t cam, uint32_t count, const schedule *v) { return set_schedules(RECORD, cam, count, v); }
+int Rvs_Streamer_Media_GetScheduleRecordSettings(int32_t cam, int32_t *count, schedule *v) {
+    return get_schedules(RECORD, (uint32_t)cam, (uint32_t *)count, v);
 }
 
 /* Exit and free: the stand-in forgets its device, settings and callbacks. */

@@ -145,6 +145,7 @@ namespace brivezo.utils
                 using var baseImage = SixLabors.ImageSharp.Image.Load<SixLabors.ImageSharp.PixelFormats.Rgba32>(imageDataList[0]);
                 targetWidth = baseImage.Width;
                 targetHeight = baseImage.Height;
+                baseImage.Frames.RootFrame.Metadata.GetGifMetadata().FrameDelay = delayCentiseconds;
 
                 // 添加剩余帧
                 for (int i = 1; i < imageDataList.Count; i++)

@@ -8,6 +8,8 @@ namespace valrolia
         private bool _disposed;
         private readonly int _width;
         private readonly int _height;
+        private readonly int _bitDepth;
+        private readonly bool _dither;
 
         /// <summary>
         /// 创建 GIF 文件
@@ -25,6 +27,8 @@ namespace valrolia
                 throw new Exception("无法创建 GIF 文件，请检查路径或权限。");
             _width = width;
             _height = height;
+            _bitDepth = bitDepth;
+            _dither = dither;
         }
 
         /// <summary>
@@ -43,7 +47,7 @@ namespace valrolia
 
             bool result = GifNative.Gif_WriteFrame(
                 _handle, rgbaData, _width, _height,
-                delay ?? 0, bitDepth ?? 8, dither ?? false);
+                delay ?? 0, bitDepth ?? _bitDepth, dither ?? _dither);
             if (!result)
                 throw new Exception("写入帧失败。");
         }

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Media;
+using PELBEZA.Avalonia.MessageBox.Core;
 using PELBEZA.Avalonia.Models;
 
 namespace PELBEZA.Avalonia.MessageBox.Views;
@@ -19,7 +20,7 @@ public partial class NotificationCard : UserControl
     protected override void OnPointerPressed(PointerPressedEventArgs e)
     {
         base.OnPointerPressed(e);
-        if (DataContext is NotificationItem item) CopyToClipboardAsync(item.Message);
+        if (DataContext is NotificationItem item && NotificationHost.Instance.Options.EnableClickToCopy) CopyToClipboardAsync(item.Message);
     }
 
     private async Task CopyToClipboardAsync(string text)
