@@ -83,6 +83,9 @@ public class RvsStreamerTests
         var results = new List<(EN_RVS_LOGIN_STATE2, uint, EN_RVS_LOGIN_ERR2)>();
         PFUN_ONLOGINRESULT onLogin = (s, p, e) => results.Add((s, p, e));
         SDK_OnLoginResult += onLogin;
+        var notices = new List<(EN_RVS_STRAMER_NTF_TYPE, uint)>();
+        PFUN_ON_STREAMER_NOTIFY onNotify = (type, status) => { notices.Add((type, status)); return 0; };
+        SDK_OnStreamerNotify += onNotify;
         try
         {
             // with a symbol the device keeps its name
@@ -96,7 +99,9 @@ public class RvsStreamerTests
             Init("");
             Assert.True(IsFirRun);
             Assert.Equal(0UL, Rvs_Streamer_GetCID());
+            Rvs_SysSetMemoryPushFlag(1);
             Rvs_Streamer_Login();
+            Assert.Equal((EN_RVS_STRAMER_NTF_TYPE.EN_RVS_NTF_PUSH_SWITCH, 1u), notices.Last());
             var cid = Rvs_Streamer_GetCID().ToString();
             Assert.Equal((EN_RVS_LOGIN_STATE2.E_RVS_LOGIN_STATE_CONNED, 100u, EN_RVS_LOGIN_ERR2.E_RVS_LOGIN_ERR_), results.Last());
             Assert.Equal("Linux" + cid[^4..], DeviceName());
@@ -114,6 +119,7 @@ public class RvsStreamerTests
         finally
         {
             SDK_OnLoginResult -= onLogin;
+            SDK_OnStreamerNotify -= onNotify;
         }
     }
 

@@ -11,8 +11,9 @@ typedef void (*login_cb)(int state, unsigned int progress, int err);
 typedef void (*vcollect_cb)(unsigned int cam, unsigned int stream, unsigned int video_type, int flag);
 typedef void (*acollect_cb)(unsigned int mic, int flag);
 typedef void (*fn)(void);
+typedef int (*notify_cb)(int type, unsigned int status);
 
-typedef struct { login_cb login; fn update_cid, name_change, user_change, session, watch, beep, alarm_rec, notify; } streamer_callback;
+typedef struct { login_cb login; fn update_cid, name_change, user_change, session, watch, beep, alarm_rec; notify_cb notify; } streamer_callback;
 typedef struct { vcollect_cb video_flag; acollect_cb audio_flag; fn key_frame, get_yuv, get_jpeg; } av_callback;
 typedef struct { unsigned int video_type, quality, width, height, bitrate, framerate, iframe_interval; } stream_info;
 typedef struct { unsigned int audio_type, sample_rate, channel, depth; } mic_info;
@@ -67,13 +68,15 @@ int Rvs_Streamer_SetCapacity(const capacity *c) { sdk.capacity = *c; return 0; }
 int Rvs_Streamer_SetCallback(streamer_callback c) { sdk.callback = c; return 0; }
 uint64_t Rvs_Streamer_GetCID(void) { return sdk.cid; }
 
-/* The first login gives the device a CID; the answer comes at once: connected, 100 %, no error. */
+/* The first login gives the device a CID; the answer comes at once: connected, 100 %, no error,
+ * then the cloud tells the push switch (EN_RVS_NTF_PUSH_SWITCH) as last set. */
 int Rvs_Streamer_Login(void) {
     if (sdk.cid == 0) {
         srand((unsigned int)time(NULL));
         sdk.cid = 1000000000ULL + (uint64_t)(rand() % 900000000);
     }
     if (sdk.callback.login) sdk.callback.login(2, 100, 0);
+    if (sdk.callback.notify) sdk.callback.notify(0, sdk.memory_push_flag);
     return 0;
 }
 

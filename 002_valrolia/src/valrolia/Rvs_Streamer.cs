@@ -843,7 +843,7 @@ namespace valrolia
                 }
 
             },
-            pfunOnStreamerNotify = SDK_OnStreamerNotify,
+            pfunOnStreamerNotify = (ntfType, uiStatus) => SDK_OnStreamerNotify?.Invoke(ntfType, uiStatus) ?? 0,
         };
         public static void RvsSDK_Init(string pucWorkPath, string pucCachePath, string pucAppVersion,
            string pucCompanyID, string pucCompanyKey, string pucAppID, string pucLicense, string pucSymbol, string recordPath, 
