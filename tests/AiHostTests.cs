@@ -155,6 +155,10 @@ public class AiHostTests
             Assert.False(check.ProcessFrameByYuv(Repo.I420(frame), 320, 240).Item1);
         Assert.Equal(0, check.ResultStuResult);
         check.Dispose();
+
+        check.AllowBeginTime = DateTime.Now;                            // disposed: no engine to run on
+        using (var frame = Frames.Bitmap(320, 240, x, 100, 40))
+            Assert.False(check.ToDetByYUV(Repo.I420(frame), 320, 240).Item1 || check.ToDetByBgra(Repo.Bgra(frame), 320, 240).Item1);
     }
 
     [Fact]

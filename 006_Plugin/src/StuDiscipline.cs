@@ -73,7 +73,7 @@ public class StuDiscipline
     private static SemaphoreSlim _inferenceGate = new(1, 1);
     public (bool, List<ObjectDetectionResult>) ToDetByYUV(byte[] img, int width, int height)
     {
-        if ((DateTime.Now - AllowBeginTime).TotalSeconds > RunTimeSpan)
+        if ((DateTime.Now - AllowBeginTime).TotalSeconds > RunTimeSpan || !IsInited)
             return (false, new List<ObjectDetectionResult>());
 
         if (!_inferenceGate.Wait(0))                                       // 无需改动已有业务代码，直接跳过本帧
@@ -150,6 +150,8 @@ public class StuDiscipline
 
     public (bool, List<ObjectDetectionResult>) ToDetByBgra(byte[] img, int width, int height)
     {
+        if (!IsInited)
+            return (false, new List<ObjectDetectionResult>());
         if (!_inferenceGate.Wait(0))                                       // 无需改动已有业务代码，直接跳过本帧
             return (false, new List<ObjectDetectionResult>());
 

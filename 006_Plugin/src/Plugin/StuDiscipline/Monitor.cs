@@ -12,7 +12,7 @@ public class Monitor : IDisposable
 {
     private readonly HeadDetectorYOLO26 _detector;
     private readonly ByteTracker _tracker;
-    private readonly MovementAnalyzer _analyzer;
+    private MovementAnalyzer _analyzer;
 
     private int _frameCount;
     private bool _disposed;
@@ -129,6 +129,7 @@ public class Monitor : IDisposable
         _frameCount = 0;
         _cachedDetections.Clear();
         _tracker.Reset();
+        _analyzer = new MovementAnalyzer();
     }
 
     public void Dispose()
