@@ -36,6 +36,7 @@ public class VideoTests
         Assert.False(key);
 
         Assert.Equal((null, 0), encoder.EncodeFrame_Sync(new byte[100]));
+        Assert.ThrowsAny<Exception>(() => new H264Encoder(161, 121, 10));    // x264 opens no odd size
     }
 
     [Fact]
@@ -66,6 +67,11 @@ public class VideoTests
         lock (frames) count = frames.Count;
         Thread.Sleep(150);
         lock (frames) Assert.Equal(count, frames.Count);
+
+        Assert.True(service.ChangeResolution(64, 48, "yuv420p"));            // a stopped service starts again
+        Assert.True(SpinWait.SpinUntil(() => { lock (frames) return frames.Count > count; }, 3000));
+        service.Dispose();
+        Assert.Throws<ObjectDisposedException>(() => service.ChangeResolution(32, 24, "yuv420p"));
     }
 
     [Fact]
@@ -96,6 +102,7 @@ public class VideoTests
     {
         var camera = new Camera_FlashCap();
         Assert.False(await camera.StartAsync("No Such Camera", "YUYV", 640, 480));
+        Assert.False(await camera.StartAsync("Stand-in Camera", "YUYV", 800, 600));
 
         var frames = new List<(int Length, int W, int H)>();
         camera.FrameYUVCaptured += (data, w, h) => { lock (frames) frames.Add((data.Length, w, h)); };
@@ -123,6 +130,14 @@ public class VideoTests
         Assert.False(amp.SetCONTRAST(10, false));
         Assert.False(amp.SetSATURATION(10, false));
         amp.Dispose();
+
+        var ds = new DsLib();                                          // no DirectShow camera of that name
+        ds.Init("No Such Camera");
+        Assert.False(ds.GetBrightness().isReadSuccess);
+        Assert.False(ds.GetContrast().isReadSuccess);
+        Assert.False(ds.GetSaturation().isReadSuccess);
+        Assert.False(ds.SetBrightness(10) || ds.SetContrast(10) || ds.SetSaturation(10));
+        ds.Dispose();
     }
 
     static SKColor Decode(byte[] jpeg, out (int, int) size)

@@ -611,7 +611,6 @@ public unsafe partial class CameraCaptureService : IDisposable
         }
 
         _isRunning = false;
-        _disposed = true;
         _captureThread = null;
     }
 
@@ -729,6 +728,7 @@ public unsafe partial class CameraCaptureService : IDisposable
         if (_disposed && !_isRunning)
             return;
         Stop();
+        _disposed = true;
 
         if (_threadExited.IsSet)
         {

@@ -110,7 +110,8 @@ public class Camera_FlashCap
                 OnPixelBufferArrivedAsync);
         }
 
-        captureDevice.StartAsync();
+        if (captureDevice == null) return false;
+        await captureDevice.StartAsync();
         return true;
     }
 

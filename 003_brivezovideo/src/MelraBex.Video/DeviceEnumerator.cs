@@ -292,8 +292,8 @@ namespace brivezo.video
                     var maxfps = int.Parse(match.Groups[7].Value);
                     if (maxfps < 20) continue;
 
-                    var maxw = uint.Parse(match.Groups[2].Value);
-                    var maxh = uint.Parse(match.Groups[3].Value);
+                    var maxw = uint.Parse(match.Groups[5].Value);
+                    var maxh = uint.Parse(match.Groups[6].Value);
                     AddDictSizeValue(device, $"{maxw}x{maxh}");
                     var format = match.Groups[1].Value;
                     AddDictFormat(device, $"{maxw}x{maxh}", format);

@@ -105,6 +105,7 @@ namespace brivezo.video
             catch (Exception ex)
             {
                 brivezo.utils.LogHelper.LogError("初始化 H.264 编码器失败: " + ex.Message, null, ".ctor");
+                throw;
             }
         }
 

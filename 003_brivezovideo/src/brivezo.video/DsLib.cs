@@ -42,11 +42,11 @@ namespace brivezo.video
                     utils.LogHelper.LogError("该设备不支持通过 IAMVideoProcAmp 调整参数。");
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                utils.LogHelper.LogError($"初始化摄像头失败: {ex.Message}");
                 // 清理资源
-                if (procAmp != null) Marshal.ReleaseComObject(procAmp);
-                if (cameraFilter != null) Marshal.ReleaseComObject(cameraFilter);
+                Dispose();
             }
         }
 
@@ -56,10 +56,13 @@ namespace brivezo.video
         {
             if (procAmp != null) Marshal.ReleaseComObject(procAmp);
             if (cameraFilter != null) Marshal.ReleaseComObject(cameraFilter);
+            procAmp = null;
+            cameraFilter = null;
         }
 
         public (bool isReadSuccess, int min, int max, int current, int defalut, int step, bool isAuto) GetBrightness()
         {
+            if (procAmp == null) return (false, 0, 0, 0, 0, 0, false);
             int min, max, step, defalut;
             VideoProcAmpFlags flag;
 
@@ -81,12 +84,14 @@ namespace brivezo.video
 
         public bool SetBrightness(int targetValue, bool isAuto = false)
         {
+            if (procAmp == null) return false;
             int flag = procAmp.Set(VideoProcAmpProperty.Brightness, targetValue, isAuto ? VideoProcAmpFlags.Auto : VideoProcAmpFlags.Manual);
             return flag == 0;
         }
 
         public (bool isReadSuccess, int min, int max, int current, int defalut, int step, bool isAuto) GetContrast()
         {
+            if (procAmp == null) return (false, 0, 0, 0, 0, 0, false);
             //调整对比度
             if (procAmp.GetRange(VideoProcAmpProperty.Contrast, out int min, out int max, out int step, out int defalut, out VideoProcAmpFlags flag) == 0)
             {
@@ -106,6 +111,7 @@ namespace brivezo.video
 
         public bool SetContrast(int targetValue, bool isAuto = false)
         {
+            if (procAmp == null) return false;
             //调整对比度
             int flag = procAmp.Set(VideoProcAmpProperty.Contrast, targetValue, isAuto ? VideoProcAmpFlags.Auto : VideoProcAmpFlags.Manual);
 
@@ -115,6 +121,7 @@ namespace brivezo.video
 
         public (bool isReadSuccess, int min, int max, int current, int defalut, int step, bool isAuto) GetSaturation()
         {
+            if (procAmp == null) return (false, 0, 0, 0, 0, 0, false);
             // 调整饱和度
             if (procAmp.GetRange(VideoProcAmpProperty.Saturation, out int min, out int max, out int step, out int defalut, out VideoProcAmpFlags flag) == 0)
             {
@@ -134,6 +141,7 @@ namespace brivezo.video
 
         public bool SetSaturation(int targetValue, bool isAuto = false)
         {
+            if (procAmp == null) return false;
             // 调整饱和度
             int flag = procAmp.Set(VideoProcAmpProperty.Saturation, targetValue, isAuto ? VideoProcAmpFlags.Auto : VideoProcAmpFlags.Manual);
 
