@@ -53,7 +53,7 @@ public class AiHostTests
     {
         var baseDir = AppContext.BaseDirectory.TrimEnd('/');
         var configuration = Path.GetFileName(Path.GetDirectoryName(baseDir))!;
-        var built = Path.Combine(Repo.Root, "004_StuDiscipline", "bin", configuration, "net10.0");
+        var built = Path.Combine(Repo.Root, "src", "Plugin.StuDiscipline", "bin", configuration, "net10.0");
         var folder = Directory.CreateTempSubdirectory("plugins").FullName;
         foreach (var file in Directory.GetFiles(built))
             File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
