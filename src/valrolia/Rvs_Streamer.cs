@@ -1,9 +1,6 @@
 using System;
-using System.ComponentModel.Design;
-using System.Formats.Tar;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 
 namespace valrolia
 {
@@ -506,14 +503,14 @@ namespace valrolia
         public delegate int PFUN_ONMOTIONDETECTALARMOUT(uint uiCamIndex);
         #endregion
 
-        private static Rvs_Streamer.ST_RVS_STREAMER_MEDIA_AVCALLBACK _RVS_STREAMER_MEDIA_AVCALLBACK;
-        private static Rvs_Streamer.ST_RVS_CAMERA_CAPACITY _RVS_CAMERA_CAPACITY;
-        private static Rvs_Streamer.ST_RVS_STREAMER_CAMERASTREAM_INFO _RVS_STREAMER_CAMERASTREAM_INFO;
-        private static Rvs_Streamer.ST_RVS_STREAMER_MIC_INFO _RVS_STREAMER_MIC_INFO;
-        private static Rvs_Streamer.ST_RVS_STREAMER_CAPACITY _RVS_STREAMER_CAPACITY;
-        private static Rvs_Streamer.ST_RVS_STREAMER_MEDIA_REVSTREAMCALLBACK _RVS_STREAMER_MEDIA_REVSTREAMCALLBACK;
-        private static Rvs_Streamer.ST_RVS_STREAMER_CMD_CALLBACK _RVS_STREAMER_CMD_CALLBACK;
-        private static Rvs_Streamer.ST_RVS_STREAMER_MEDIA_MOTIONDETECTCALLBACK _RVS_STREAMER_MEDIA_MOTIONDETECTCALLBACK;
+        private static ST_RVS_STREAMER_MEDIA_AVCALLBACK _RVS_STREAMER_MEDIA_AVCALLBACK;
+        private static ST_RVS_CAMERA_CAPACITY _RVS_CAMERA_CAPACITY;
+        private static ST_RVS_STREAMER_CAMERASTREAM_INFO _RVS_STREAMER_CAMERASTREAM_INFO;
+        private static ST_RVS_STREAMER_MIC_INFO _RVS_STREAMER_MIC_INFO;
+        private static ST_RVS_STREAMER_CAPACITY _RVS_STREAMER_CAPACITY;
+        private static ST_RVS_STREAMER_MEDIA_REVSTREAMCALLBACK _RVS_STREAMER_MEDIA_REVSTREAMCALLBACK;
+        private static ST_RVS_STREAMER_CMD_CALLBACK _RVS_STREAMER_CMD_CALLBACK;
+        private static ST_RVS_STREAMER_MEDIA_MOTIONDETECTCALLBACK _RVS_STREAMER_MEDIA_MOTIONDETECTCALLBACK;
         public enum EN_RVS_STREAMER_MEDIA_COLLECT_FLAG
         {
             E_RVS_STREAMER_MEDIA_COLLECT_CLOSE = 0,                // 当前状态为采集关
@@ -812,7 +809,7 @@ namespace valrolia
             private set;
         } = true;
         private static string OS_Name = "Windows";
-        private static ST_RVS_STREAMER_CALLBACK sT_RVS_STREAMER_CALLBACK = new ST_RVS_STREAMER_CALLBACK
+        private static ST_RVS_STREAMER_CALLBACK _RVS_STREAMER_CALLBACK = new ST_RVS_STREAMER_CALLBACK
         {
             pfunLoginResult = (enLoginState, uiProgressRate, enErrCode) =>
             {
@@ -827,7 +824,7 @@ namespace valrolia
                                 {
                                     ulong cid = Rvs_Streamer_GetCID();
                                     if (cid!=0)
-                                        Rvs_Streamer.Rvs_Streamer_SetDeviceName($"{OS_Name}{cid.ToString().Substring(cid.ToString().Length - 4)}");
+                                        Rvs_Streamer_SetDeviceName($"{OS_Name}{cid.ToString().Substring(cid.ToString().Length - 4)}");
                                 }
                                 Rvs_Streamer_Media_InitRecord();
                                 Rvs_Streamer_SetUserNameAndPwd($"user{Random.Shared.Next(100, 999)}", $"{RandomNumberGenerator.GetInt32(100000, 999999)}");
@@ -861,9 +858,9 @@ namespace valrolia
                 uiTimeZoneMode = 0,
                 uiWlanMode = 0,
                 uiSoundDetect = 1,
-                uiBehavior = (isEnableOV ? (uint)1 : 0),
+                uiBehavior = (isEnableOV ? 1u : 0),
                 uiFaceDetect = 1,
-                uiObjectDetect = (isEnableOV ? (uint)1 : 0),
+                uiObjectDetect = (isEnableOV ? 1u : 0),
                 uiVibrationDetect = 0
             };
             _RVS_STREAMER_MEDIA_REVSTREAMCALLBACK = new ST_RVS_STREAMER_MEDIA_REVSTREAMCALLBACK
@@ -886,7 +883,7 @@ namespace valrolia
             Rvs_Streamer_SetCapacity(ref _RVS_STREAMER_CAPACITY);
             PUCSymbol = pucSymbol;
             IsFirRun = (Rvs_Streamer_GetCID() == 0);
-            Rvs_Streamer_SetCallback(sT_RVS_STREAMER_CALLBACK);
+            Rvs_Streamer_SetCallback(_RVS_STREAMER_CALLBACK);
             Rvs_Streamer_SetRecordPath(recordPath);
             Rvs_Streamer_Media_SetOnUsrGetDiskInfCallback(SDK_OnGETUSRDISKINF);
             Rvs_Streamer_Media_SetAudioDetectCallback(SDK_OnAudioDetect);

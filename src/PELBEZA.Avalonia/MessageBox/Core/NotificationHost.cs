@@ -93,7 +93,7 @@ public class NotificationHost
 
         // 显示后计算位置（Avalonia 布局异步，等一帧再算）
         Dispatcher.UIThread.InvokeAsync(
-            new Action(UpdateWindowPosition),
+            UpdateWindowPosition,
             DispatcherPriority.Background);
     }
 
@@ -123,7 +123,7 @@ public class NotificationHost
         if (_window is not null)
         {
             Dispatcher.UIThread.InvokeAsync(
-                new Action(UpdateWindowPosition),
+                UpdateWindowPosition,
                 DispatcherPriority.Background);
         }
 
