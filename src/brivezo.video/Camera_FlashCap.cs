@@ -30,7 +30,6 @@ public class DeviceInfoModel
 
 public class DeviceCapabilities
 {
-    // 新增 ToString 方法
     public override string ToString()
     {
         var sb = new System.Text.StringBuilder();
@@ -69,8 +68,8 @@ public class ControlInfo
 public class Camera_FlashCap
 {
     private CaptureDevice? captureDevice;
-    private int WIDTH;
-    private int HEIGHT;
+    private int _width;
+    private int _height;
     public CaptureDeviceDescriptor? Device { get; set; }
     public event Action<byte[], int, int>? FrameYUVCaptured;
 
@@ -80,19 +79,19 @@ public class Camera_FlashCap
 
     public async Task<bool> StartAsync(string cameraName, string pixformat, int width, int height)
     {
-        WIDTH = width;
-        HEIGHT = height;
+        _width = width;
+        _height = height;
         var captureDevices = new CaptureDevices();
         var devices = captureDevices.GetDescriptors();
   
-        var descrip = devices.Where(x => x.Name.Equals(cameraName)).FirstOrDefault();
-        if (descrip == null)
+        var descriptor = devices.Where(x => x.Name.Equals(cameraName)).FirstOrDefault();
+        if (descriptor == null)
         {
             return false;
         }
 
-        Device = descrip;
-        var characteristics = descrip.Characteristics.Where(x => x.PixelFormat.Equals(Enum.Parse(typeof(PixelFormats), pixformat)) &&
+        Device = descriptor;
+        var characteristics = descriptor.Characteristics.Where(x => x.PixelFormat.Equals(Enum.Parse(typeof(PixelFormats), pixformat)) &&
                                                                  x.Width.Equals(width) && x.Height.Equals(height)).FirstOrDefault();
         var tempCaptureDevice = captureDevice; // 保存引用
         if (tempCaptureDevice != null)
@@ -129,6 +128,6 @@ public class Camera_FlashCap
     private async void OnPixelBufferArrivedAsync(PixelBufferScope bufferScope)
     {
         byte[] yuvBytes = bufferScope.Buffer.CopyImage();
-        FrameYUVCaptured?.Invoke(yuvBytes, WIDTH, HEIGHT);
+        FrameYUVCaptured?.Invoke(yuvBytes, _width, _height);
     }
 }

@@ -158,14 +158,14 @@ namespace brivezo.video
                     return default;
             }
 
-            var fiteredItems = resolutions.Where(x => x.width == targetWidth && x.height == targetHeight).ToList();
+            var filteredItems = resolutions.Where(x => x.width == targetWidth && x.height == targetHeight).ToList();
 
-            if (!fiteredItems.Any()) return default;
+            if (!filteredItems.Any()) return default;
 
-            var item = fiteredItems.FirstOrDefault(x => x.pixelFormat == "yuyv422");
+            var item = filteredItems.FirstOrDefault(x => x.pixelFormat == "yuyv422");
 
             if (item != default((int width, int height, string pixelFormat))) return item;
-            return fiteredItems.First();
+            return filteredItems.First();
         }
         #region 判断播放器的类型
         internal static string GetInputFormatName()

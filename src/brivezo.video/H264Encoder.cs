@@ -13,7 +13,7 @@ namespace brivezo.video
         public readonly int _height;
         private GCHandle _handle;
 
-        // 保留 PacketEncoded 事件，payload: (packetBytes, isKeyFrame)
+        // PacketEncoded 事件，payload: (packetBytes, isKeyFrame)
         public event Action<byte[], bool> PacketEncoded;
 
         /// <summary>
@@ -122,8 +122,7 @@ namespace brivezo.video
             }
             finally
             {
-                var fp = frame;
-                ffmpeg.av_frame_free(&fp);
+                ffmpeg.av_frame_free(&frame);
             }
         }
 
@@ -144,8 +143,7 @@ namespace brivezo.video
                     ret = ffmpeg.avcodec_receive_packet(_codecContext, packet);
                     if (ret == ffmpeg.AVERROR(ffmpeg.EAGAIN) || ret == ffmpeg.AVERROR_EOF)
                     {
-                        var tmp = packet;
-                        ffmpeg.av_packet_free(&tmp);
+                        ffmpeg.av_packet_free(&packet);
                         break;
                     }
 
@@ -153,14 +151,13 @@ namespace brivezo.video
                     {
                         // 拷贝包数据并以 (bytes, isKeyFrame) 发布
                         var packetData = new byte[packet->size];
-                        System.Runtime.InteropServices.Marshal.Copy((nint)packet->data, packetData, 0, packet->size);
-                        PacketEncoded?.Invoke(packetData, packet->flags == 1);
+                        Marshal.Copy((nint)packet->data, packetData, 0, packet->size);
+                        PacketEncoded?.Invoke(packetData, packet->flags == ffmpeg.AV_PKT_FLAG_KEY);
                     }
 
                     // 释放 packet 及其内容（数据占用的内存由 FFmpeg 管理）
                     ffmpeg.av_packet_unref(packet);
-                    var p = packet;
-                    ffmpeg.av_packet_free(&p);
+                    ffmpeg.av_packet_free(&packet);
                 }
             }
             catch (Exception ex)
@@ -206,8 +203,7 @@ namespace brivezo.video
                     ret = ffmpeg.avcodec_receive_packet(_codecContext, packet);
                     if (ret == ffmpeg.AVERROR(ffmpeg.EAGAIN) || ret == ffmpeg.AVERROR_EOF)
                     {
-                        var tmp = packet;
-                        ffmpeg.av_packet_free(&tmp);
+                        ffmpeg.av_packet_free(&packet);
                         break;
                     }
 
@@ -215,19 +211,17 @@ namespace brivezo.video
                     {
                         var flags = packet->flags;
                         var packetData = new byte[packet->size];
-                        System.Runtime.InteropServices.Marshal.Copy((nint)packet->data, packetData, 0, packet->size);
+                        Marshal.Copy((nint)packet->data, packetData, 0, packet->size);
 
                         ffmpeg.av_packet_unref(packet);
-                        var p = packet;
-                        ffmpeg.av_packet_free(&p);
+                        ffmpeg.av_packet_free(&packet);
 
                         return (packetData, flags);
                     }
 
                     // 释放无法消费的包
                     ffmpeg.av_packet_unref(packet);
-                    var p2 = packet;
-                    ffmpeg.av_packet_free(&p2);
+                    ffmpeg.av_packet_free(&packet);
                 }
             }
             catch (Exception ex)
@@ -252,8 +246,7 @@ namespace brivezo.video
             }
             finally
             {
-                var fp = frame;
-                ffmpeg.av_frame_free(&fp);
+                ffmpeg.av_frame_free(&frame);
             }
             return (null, 0);
         }
@@ -289,16 +282,14 @@ namespace brivezo.video
                 var ret = ffmpeg.av_frame_get_buffer(frame, 0);
                 if (ret < 0)
                 {
-                    var fp = frame;
-                    ffmpeg.av_frame_free(&fp);
+                    ffmpeg.av_frame_free(&frame);
                     throw new Exception("无法为 AVFrame 分配缓冲区: " + GetErrorMessage(ret));
                 }
 
                 ret = ffmpeg.av_frame_make_writable(frame);
                 if (ret < 0)
                 {
-                    var fp = frame;
-                    ffmpeg.av_frame_free(&fp);
+                    ffmpeg.av_frame_free(&frame);
                     throw new Exception("无法使 AVFrame 可写: " + GetErrorMessage(ret));
                 }
 
@@ -317,19 +308,19 @@ namespace brivezo.video
 
                 // 复制 U 平面（从 ySize 起始）
                 byte* dstU = frame->data[1];
-                var baseS = ySize;
+                var planeStart = ySize;
                 for (var r = 0; r < height / 2; r++)
                     Marshal.Copy(yuvData,
-                                 baseS + r * (width / 2),
+                                 planeStart + r * (width / 2),
                                  (nint)(dstU + r * frame->linesize[1]),
                                  width / 2);
 
                 // 复制 V 平面（从 ySize + uvSize 起始）
                 byte* dstV = frame->data[2];
-                baseS = ySize + uvSize;
+                planeStart = ySize + uvSize;
                 for (var r = 0; r < height / 2; r++)
                     Marshal.Copy(yuvData,
-                                 baseS + r * (width / 2),
+                                 planeStart + r * (width / 2),
                                  (nint)(dstV + r * frame->linesize[2]),
                                  width / 2);
 
@@ -371,7 +362,7 @@ namespace brivezo.video
         private static string GetErrorMessage(int errorCode)
         {
             var buffer = (byte*)ffmpeg.av_malloc(1024);
-            ffmpeg.av_strerror(errorCode, buffer, (ulong)1024);
+            ffmpeg.av_strerror(errorCode, buffer, 1024);
 
             // 直接将 char* 转换为 string
             var errorMessage = Marshal.PtrToStringAnsi((nint)buffer);

@@ -4,19 +4,19 @@ namespace brivezo.video
 {
     public class VideoProcAmp
     {
-        private bool isWindow;
+        private bool isWindows;
         private bool isLinux;
         private DsLib dsLib;
         private int fd = -1;
         public VideoProcAmp()
         {
-            isWindow = OperatingSystem.IsWindows();
+            isWindows = OperatingSystem.IsWindows();
             isLinux = OperatingSystem.IsLinux();
         }
 
         public void Init(string deviceName)
         {
-            if (isWindow)
+            if (isWindows)
             {
                 dsLib = new DsLib();
                 dsLib.Init(deviceName);
@@ -29,7 +29,7 @@ namespace brivezo.video
 
         public void Dispose()
         {
-            if (isWindow)
+            if (isWindows)
             {
                 dsLib?.Dispose();
             }
@@ -42,7 +42,7 @@ namespace brivezo.video
 
         public (bool, int, int, int, int, int, bool) GetBrightness()
         {
-            if (isWindow)
+            if (isWindows)
             {
                 return dsLib.GetBrightness();
             }
@@ -55,7 +55,7 @@ namespace brivezo.video
 
         public bool SetBrightness(int targetValue, bool isAuto)
         {
-            if (isWindow)
+            if (isWindows)
             {
                 return dsLib.SetBrightness( targetValue, isAuto);
             }
@@ -71,7 +71,7 @@ namespace brivezo.video
 
         public (bool, int, int, int, int, int, bool) GetCONTRAST()
         {
-            if (isWindow)
+            if (isWindows)
             {
                 return dsLib.GetContrast();
             }
@@ -84,7 +84,7 @@ namespace brivezo.video
 
         public bool SetCONTRAST(int targetValue, bool isAuto)
         {
-            if (isWindow)
+            if (isWindows)
             {
                 return dsLib.SetContrast(targetValue, isAuto);
             }
@@ -99,7 +99,7 @@ namespace brivezo.video
 
         public (bool, int, int, int, int, int, bool) GetSATURATION()
         {
-            if (isWindow)
+            if (isWindows)
             {
                 return dsLib.GetSaturation();
             }
@@ -112,7 +112,7 @@ namespace brivezo.video
 
         public bool SetSATURATION(int targetValue, bool isAuto)
         {
-            if (isWindow)
+            if (isWindows)
             {
                 return dsLib.SetSaturation(targetValue, isAuto);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using SkiaSharp;
 
 namespace brivezo.video
@@ -54,7 +55,6 @@ namespace brivezo.video
                 if (pixmap == null)
                     throw new Exception("无法读取像素");
 
-                // 兼容.NET Standard 2.1的Copy重载
                 Marshal.Copy(pixmap.GetPixels(), rgbaBuffer, 0, rgbaBuffer.Length);
             }
 
@@ -125,7 +125,7 @@ namespace brivezo.video
             int logoWidth = watermark.Width;
             int logoHeight = watermark.Height;
             byte[] rgbaBuffer = watermark.RgbaBuffer;
-            byte[] uvBuffer = watermark.Yuv420Buffer;
+            byte[] logoYuvBuffer = watermark.Yuv420Buffer;
 
 
             int inyPlaneSize = width * height;
@@ -167,7 +167,7 @@ namespace brivezo.video
                     byte alpha = rgbaBuffer[alphaIndex];
 
                     // Y通道融合
-                    int logoY = uvBuffer[logoYPos + i];
+                    int logoY = logoYuvBuffer[logoYPos + i];
                     int bgY = buffer[bgYPos + i];
                     buffer[bgYPos + i] = (byte)((logoY * alpha >> 8) + bgY - (bgY * alpha >> 8));
 
@@ -181,8 +181,8 @@ namespace brivezo.video
                     int finalbgVOffset = bgVOffset + uvX;
                     int finalUPos = uvPos + uvIndex;
                     int finalVPos = vPos + uvIndex;
-                    int fgU = uvBuffer[finalUPos];
-                    int fgV = uvBuffer[finalVPos];
+                    int fgU = logoYuvBuffer[finalUPos];
+                    int fgV = logoYuvBuffer[finalVPos];
 
                     // 读取背景UV分量
                     int bgU = buffer[finalbgUOffset];
@@ -192,14 +192,6 @@ namespace brivezo.video
                     buffer[finalbgUOffset] = (byte)((fgU * alpha >> 8) + bgU - (bgU * alpha >> 8));
                     buffer[finalbgVOffset] = (byte)((fgV * alpha >> 8) + bgV - (bgV * alpha >> 8));
                 }
-            }
-        }
-
-        private static class Marshal
-        {
-            public static void Copy(nint source, byte[] destination, int startIndex, int length)
-            {
-                System.Runtime.InteropServices.Marshal.Copy(source, destination, startIndex, length);
             }
         }
 

@@ -62,7 +62,7 @@ namespace brivezo.video
             {
                 get { return union_data[1]; } // 离散高度
             }
-            // 添加以下字段用于存储步进范围
+            // 以下为步进 (stepwise) 范围
             public uint stepwise_min_width
             {
                 get { return union_data[0]; }
@@ -112,7 +112,7 @@ namespace brivezo.video
             public uint discrete_num => union_data[0];
             public uint discrete_den => union_data[1];
 
-            // 添加以下字段用于存储帧间隔范围
+            // 以下为帧间隔 (stepwise) 范围
             public uint stepwise_min_num => union_data[0];
             public uint stepwise_min_den => union_data[1];
             public uint stepwise_max_num => union_data[2];
@@ -221,8 +221,6 @@ namespace brivezo.video
         /// <param name="device"></param>
         internal static void ProbeV4l2Capabilities(DeviceInfoModel device)
         {
-            var result = new List<CameraCapabilitiesInfo>(); ;
-
             string devicePath = device.Name;
             if (!devicePath.StartsWith("/dev/"))
                 devicePath = "/dev/" + devicePath;
@@ -264,7 +262,7 @@ namespace brivezo.video
 
                     // 枚举分辨率
                     uint sizeIndex = 0;
-                    var fps_list = new List<string>();
+                    var resolutions = new List<string>();
                     while (true)
                     {
                         var sizeInfo = new v4l2_frmsizeenum
@@ -301,7 +299,7 @@ namespace brivezo.video
 
                                 if (fpsInfo.type == V4L2_FRMIVAL_TYPE_DISCRETE)
                                 {
-                                    var fps = fpsInfo.discrete_den > 0 ? (float)fpsInfo.discrete_den / (float)fpsInfo.discrete_num : 0f;
+                                    var fps = fpsInfo.discrete_den > 0 ? (float)fpsInfo.discrete_den / fpsInfo.discrete_num : 0f;
                                     fpsValid = (int)Math.Round(fps) >= 20 || (fpsIndex > 0 && fpsValid);
                                 }
                                 fpsIndex++;
@@ -309,7 +307,7 @@ namespace brivezo.video
 
                             if (fpsValid)
                             {
-                                fps_list.Add(resolution);
+                                resolutions.Add(resolution);
                             }
                         }
                         else if (sizeInfo.type == V4L2_FRMSIZE_TYPE_STEPWISE)
@@ -320,7 +318,7 @@ namespace brivezo.video
                         sizeIndex++;
                     }
 
-                    foreach (var item in fps_list)
+                    foreach (var item in resolutions)
                     {
                         if (!device.Capabilities.ContainsKey(item))
                         {
@@ -398,14 +396,14 @@ namespace brivezo.video
         public static void QueryBaseSetting(int fd, DeviceInfoModel deviceInfo)
         {
             // 查询对比度范围
-            var info = QueryControl(fd, V4L2_CID_CONTRAST);
-            if (info != null)
+            var contrastInfo = QueryControl(fd, V4L2_CID_CONTRAST);
+            if (contrastInfo != null)
             {
-                Console.WriteLine($"对比度范围: [{info.Value.minimum}, {info.Value.maximum}], 步长: {info.Value.step}");
-                deviceInfo.CONTRASTInfo.minimum = info.Value.minimum;
-                deviceInfo.CONTRASTInfo.maximum = info.Value.maximum;
-                deviceInfo.CONTRASTInfo.step = info.Value.step;
-                deviceInfo.CONTRASTInfo.default_value = info.Value.default_value;
+                Console.WriteLine($"对比度范围: [{contrastInfo.Value.minimum}, {contrastInfo.Value.maximum}], 步长: {contrastInfo.Value.step}");
+                deviceInfo.CONTRASTInfo.minimum = contrastInfo.Value.minimum;
+                deviceInfo.CONTRASTInfo.maximum = contrastInfo.Value.maximum;
+                deviceInfo.CONTRASTInfo.step = contrastInfo.Value.step;
+                deviceInfo.CONTRASTInfo.default_value = contrastInfo.Value.default_value;
             }
 
             // 查询对比度
@@ -419,14 +417,14 @@ namespace brivezo.video
 
 
             // 查询亮度范围
-            var info2 = QueryControl(fd, V4L2_CID_BRIGHTNESS);
-            if (info2 != null)
+            var brightnessInfo = QueryControl(fd, V4L2_CID_BRIGHTNESS);
+            if (brightnessInfo != null)
             {
-                Console.WriteLine($"亮度范围: [{info2.Value.minimum}, {info2.Value.maximum}], 步长: {info2.Value.step}");
-                deviceInfo.BRIGHTNESSInfo.minimum = info2.Value.minimum;
-                deviceInfo.BRIGHTNESSInfo.maximum = info2.Value.maximum;
-                deviceInfo.BRIGHTNESSInfo.step = info2.Value.step;
-                deviceInfo.BRIGHTNESSInfo.default_value = info2.Value.default_value;
+                Console.WriteLine($"亮度范围: [{brightnessInfo.Value.minimum}, {brightnessInfo.Value.maximum}], 步长: {brightnessInfo.Value.step}");
+                deviceInfo.BRIGHTNESSInfo.minimum = brightnessInfo.Value.minimum;
+                deviceInfo.BRIGHTNESSInfo.maximum = brightnessInfo.Value.maximum;
+                deviceInfo.BRIGHTNESSInfo.step = brightnessInfo.Value.step;
+                deviceInfo.BRIGHTNESSInfo.default_value = brightnessInfo.Value.default_value;
             }
 
             // 查询亮度
@@ -439,34 +437,34 @@ namespace brivezo.video
 
 
             // 查询清晰度范围
-            var info3 = QueryControl(fd, V4L2_CID_SHARPNESS);
-            if (info3 != null)
+            var sharpnessInfo = QueryControl(fd, V4L2_CID_SHARPNESS);
+            if (sharpnessInfo != null)
             {
-                Console.WriteLine($"清晰度范围: [{info3.Value.minimum}, {info3.Value.maximum}], 步长: {info3.Value.step}");
-                deviceInfo.SHARPNESSInfo.minimum = info3.Value.minimum;
-                deviceInfo.SHARPNESSInfo.maximum = info3.Value.maximum;
-                deviceInfo.SHARPNESSInfo.step = info3.Value.step;
-                deviceInfo.SHARPNESSInfo.default_value = info3.Value.default_value;
+                Console.WriteLine($"清晰度范围: [{sharpnessInfo.Value.minimum}, {sharpnessInfo.Value.maximum}], 步长: {sharpnessInfo.Value.step}");
+                deviceInfo.SHARPNESSInfo.minimum = sharpnessInfo.Value.minimum;
+                deviceInfo.SHARPNESSInfo.maximum = sharpnessInfo.Value.maximum;
+                deviceInfo.SHARPNESSInfo.step = sharpnessInfo.Value.step;
+                deviceInfo.SHARPNESSInfo.default_value = sharpnessInfo.Value.default_value;
             }
 
             // 查询清晰度
-            var shapness = GetControlValue(fd, V4L2_CID_SHARPNESS);
-            if (shapness != null)
+            var sharpness = GetControlValue(fd, V4L2_CID_SHARPNESS);
+            if (sharpness != null)
             {
-                Console.WriteLine($"清晰度当前值: [{shapness.Value}]");
-                deviceInfo.SHARPNESSInfo.value = shapness.Value;
+                Console.WriteLine($"清晰度当前值: [{sharpness.Value}]");
+                deviceInfo.SHARPNESSInfo.value = sharpness.Value;
             }
 
 
             // 查询饱和度范围
-            var info4 = QueryControl(fd, V4L2_CID_SATURATION);
-            if (info4 != null)
+            var saturationInfo = QueryControl(fd, V4L2_CID_SATURATION);
+            if (saturationInfo != null)
             {
-                Console.WriteLine($"对比度范围: [{info4.Value.minimum}, {info4.Value.maximum}], 步长: {info4.Value.step}");
-                deviceInfo.SATURATIONInfo.minimum = info4.Value.minimum;
-                deviceInfo.SATURATIONInfo.maximum = info4.Value.maximum;
-                deviceInfo.SATURATIONInfo.step = info4.Value.step;
-                deviceInfo.SATURATIONInfo.default_value = info4.Value.default_value;
+                Console.WriteLine($"对比度范围: [{saturationInfo.Value.minimum}, {saturationInfo.Value.maximum}], 步长: {saturationInfo.Value.step}");
+                deviceInfo.SATURATIONInfo.minimum = saturationInfo.Value.minimum;
+                deviceInfo.SATURATIONInfo.maximum = saturationInfo.Value.maximum;
+                deviceInfo.SATURATIONInfo.step = saturationInfo.Value.step;
+                deviceInfo.SATURATIONInfo.default_value = saturationInfo.Value.default_value;
             }
 
             // 查询饱和度
@@ -520,18 +518,18 @@ namespace brivezo.video
         {
             int min, max, step, def, value;
 
-            var constrastInfo = QueryControl(fd, V4L2_CID_CONTRAST);
-            if (constrastInfo != null)
+            var contrastInfo = QueryControl(fd, V4L2_CID_CONTRAST);
+            if (contrastInfo != null)
             {
-                min = constrastInfo.Value.minimum;
-                max = constrastInfo.Value.maximum;
-                step = constrastInfo.Value.step;
-                def = constrastInfo.Value.default_value;
+                min = contrastInfo.Value.minimum;
+                max = contrastInfo.Value.maximum;
+                step = contrastInfo.Value.step;
+                def = contrastInfo.Value.default_value;
 
-                var constrast = GetControlValue(fd, V4L2_CID_CONTRAST);
-                if (constrast != null)
+                var contrast = GetControlValue(fd, V4L2_CID_CONTRAST);
+                if (contrast != null)
                 {
-                    value = constrast.Value;
+                    value = contrast.Value;
                     return (true, min, max, value, def, step, value == def);
                 }
                 return (false, 0, 0, 0, 0, 0, false);
@@ -548,18 +546,18 @@ namespace brivezo.video
         {
             int min, max, step, def, value;
 
-            var constrastInfo = QueryControl(fd, V4L2_CID_SATURATION);
-            if (constrastInfo != null)
+            var saturationInfo = QueryControl(fd, V4L2_CID_SATURATION);
+            if (saturationInfo != null)
             {
-                min = constrastInfo.Value.minimum;
-                max = constrastInfo.Value.maximum;
-                step = constrastInfo.Value.step;
-                def = constrastInfo.Value.default_value;
+                min = saturationInfo.Value.minimum;
+                max = saturationInfo.Value.maximum;
+                step = saturationInfo.Value.step;
+                def = saturationInfo.Value.default_value;
 
-                var constrast = GetControlValue(fd, V4L2_CID_SATURATION);
-                if (constrast != null)
+                var saturation = GetControlValue(fd, V4L2_CID_SATURATION);
+                if (saturation != null)
                 {
-                    value = constrast.Value;
+                    value = saturation.Value;
                     return (true, min, max, value, def, step, value == def);
                 }
                 return (false, 0, 0, 0, 0, 0, false);
