@@ -27,9 +27,9 @@ public sealed class HeadDetector : IDisposable
         float? confThreshold = null,
         int? inputSize = null)
     {
-        _modelXml = modelXml ?? "damoyolo_head_ov.xml";
-        _confThreshold = confThreshold ?? 0.3f;
-        _inputSize = inputSize ?? 480;
+        _modelXml = modelXml ?? Config.ModelXmlPath;
+        _confThreshold = confThreshold ?? Config.HeadConfThreshold;
+        _inputSize = inputSize ?? Config.InputSize;
     }
 
     private void EnsureInitialized()
@@ -199,7 +199,7 @@ public sealed class HeadDetector : IDisposable
         for (int i = 0; i < numAnchors; i++)
         {
             float conf = clsScores[i];
-            if (conf <= 0.05f) continue;
+            if (conf <= Config.PreNmsConf) continue;
 
             cand.Add((i, conf,
                 bboxPreds[i * 4 + 0], bboxPreds[i * 4 + 1],
@@ -213,7 +213,7 @@ public sealed class HeadDetector : IDisposable
         cand.Sort((a, b) => b.Conf.CompareTo(a.Conf));
 
         // NMS
-        var keep = Nms(cand, iouThreshold: 0.5f);
+        var keep = Nms(cand, iouThreshold: Config.NmsThreshold);
 
         var dets = new List<Models.Detection>();
         foreach (int k in keep)

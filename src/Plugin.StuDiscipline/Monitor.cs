@@ -41,11 +41,11 @@ public class Monitor : IDisposable
     {
         _detector = new HeadDetector(modelXml);
         _tracker = new ByteTracker(
-            trackThresh: 0.45f,
-            minConf: 0.10f,
-            matchThresh: 0.80f,
-            trackBuffer: 25,
-            frameRate: 30);
+            trackThresh: Config.TrackThresh,
+            minConf: Config.MinConf,
+            matchThresh: Config.MatchThresh,
+            trackBuffer: Config.TrackBuffer,
+            frameRate: Config.FrameRate);
         _analyzer = new MovementAnalyzer();
     }
 
@@ -69,7 +69,7 @@ public class Monitor : IDisposable
 
         // 隔帧推理：奇数帧推理，偶数帧复用缓存
         List<Detection> detections;
-        if (_frameCount % 2 == 1)
+        if (_frameCount % Config.DetectEveryN == 1)
         {
             detections = _detector.Detect(bgrData, width, height, stride);
             _cachedDetections = detections;
@@ -128,7 +128,7 @@ public class Monitor : IDisposable
                 Conf = t.Conf,
                 Status = ar?.Status ?? "STABLE",
                 IsMoving = ar?.Warning == true,
-                Baseline = ar != null ? ar.Baseline : (t.Centroid.Item1, t.Centroid.Item2),
+                Baseline = ar != null ? ar.Baseline : t.Centroid,
                 Distance = ar?.Distance ?? 0f,
                 Threshold = ar?.Threshold ?? 0f,
                 AreaChange = ar?.AreaChange ?? 0f

@@ -36,8 +36,8 @@ public class ByteTracker
     private int _bufferSize;
     private int _maxTimeLost;
 
-    public ByteTracker(float trackThresh = 0.45f, float minConf = 0.1f,
-        float matchThresh = 0.8f, int trackBuffer = 25, int frameRate = 30)
+    public ByteTracker(float trackThresh = Config.TrackThresh, float minConf = Config.MinConf,
+        float matchThresh = Config.MatchThresh, int trackBuffer = Config.TrackBuffer, int frameRate = Config.FrameRate)
     {
         _trackThresh = trackThresh;
         _minConf = minConf;
@@ -102,7 +102,7 @@ public class ByteTracker
 
         // 执行匈牙利匹配
         var (matchesIdx1, unmatchedTrackIdx1, detIndicesOnly1) =
-            Associate(strackPool, highDetTracks, UseFusedScore: true, threshold: _matchThresh);
+            Associate(strackPool, highDetTracks, useFusedScore: true, threshold: _matchThresh);
 
         foreach (var (trackIdx, detIdx) in matchesIdx1)
         {
@@ -136,7 +136,7 @@ public class ByteTracker
         {
             var lowDetTracks = lowDets.Select(d => new STrack(d.Det, d.Det[4])).ToList();
             (matchesIdx2, unmatchedIdxLost, _) =
-                Associate(remainTracks, lowDetTracks, UseFusedScore: false, threshold: 0.5f);
+                Associate(remainTracks, lowDetTracks, useFusedScore: false, threshold: 0.5f);
 
             foreach (var (trackIdx, detIdx) in matchesIdx2)
             {
@@ -172,7 +172,7 @@ public class ByteTracker
             .ToList();
 
         var (matchesIdx3, lostIdx3, newDetIdx3) =
-            Associate(unconfirmed, remainDetTracks, UseFusedScore: true, threshold: 0.7f);
+            Associate(unconfirmed, remainDetTracks, useFusedScore: true, threshold: 0.7f);
 
         foreach (var (trackIdx, detIdx) in matchesIdx3)
         {
@@ -225,20 +225,20 @@ public class ByteTracker
         RemoveDuplicateStracks(_activeTracks, _lostTracks);
 
         // --- Step 5: 生成当前帧的输出 ---
-        var activedTracksList = _activeTracks
+        var activatedTracks = _activeTracks
             .Where(t => t.IsActivated)
             .OrderByDescending(t => t.Conf)
             .ToList();
 
         var tracks = new List<STrack>();
-        foreach (var track in activedTracksList)
+        foreach (var track in activatedTracks)
         {
             bool shouldAdd = true;
             var bbox = track.GetOutputBbox();
             foreach (var existing in tracks)
             {
                 float iou = ComputeIoU(bbox, existing.GetOutputBbox());
-                if (iou > 0.3f)
+                if (iou > Config.DedupIoUThreshold)
                 {
                     shouldAdd = false;
                     break;
@@ -273,7 +273,7 @@ public class ByteTracker
     private (List<(int TrackIdx, int DetIdx)> matches,
              List<int> unmatchedTracks,
              List<int> unmatchedDets) Associate(
-        List<STrack> tracks, List<STrack> dets, bool UseFusedScore, float threshold)
+        List<STrack> tracks, List<STrack> dets, bool useFusedScore, float threshold)
     {
         if (tracks.Count == 0 || dets.Count == 0)
         {
@@ -292,7 +292,7 @@ public class ByteTracker
             for (int j = 0; j < n; j++)
             {
                 float iou = ComputeIoU(predicted, dets[j].Bbox);
-                float cost = UseFusedScore ? 1f - iou * dets[j].Conf : 1f - iou;
+                float cost = useFusedScore ? 1f - iou * dets[j].Conf : 1f - iou;
                 costMatrix[i, j] = cost;
             }
         }
