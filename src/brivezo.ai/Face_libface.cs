@@ -7,8 +7,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using AIAbstractions;
 using LibFaceDetection;
-using Plugin.OpenVino.Yolo;
-using Plugin.StuDiscipline;
 using SkiaSharp;
 
 public class Face_libface
@@ -53,7 +51,7 @@ public class Face_libface
     private static SemaphoreSlim _inferenceGate = new(1, 1);
     public (bool, List<ObjectDetectionResult>) ToDetByYUV(byte[] img, int width, int height)
     {
-        if (!_inferenceGate.Wait(0))                                       // 无需改动已有业务代码，直接跳过本帧
+        if (!_inferenceGate.Wait(0))                                       // 直接跳过本帧
             return (false, new List<ObjectDetectionResult>());
 
         try
@@ -70,7 +68,7 @@ public class Face_libface
     }
     public (bool, List<ObjectDetectionResult>) ToDetByBgra(byte[] img, int width, int height)
     {
-        if (!_inferenceGate.Wait(0))                                       // 无需改动已有业务代码，直接跳过本帧
+        if (!_inferenceGate.Wait(0))                                       // 直接跳过本帧
             return (false, new List<ObjectDetectionResult>());
 
         try

@@ -73,13 +73,13 @@ public static class ImageConvert
                     int uvIdx = (j / 2) * (width / 2) + (i / 2);
 
                     int y = pY[yIdx] - 16;
-                    int v = pU[uvIdx] - 128;
-                    int u = pV[uvIdx] - 128;
+                    int u = pU[uvIdx] - 128;
+                    int v = pV[uvIdx] - 128;
 
                     // 标准 YUV→BGR 公式（BT.601）
-                    int r = (int)(1.164 * y + 1.596 * u);
-                    int g = (int)(1.164 * y - 0.392 * v - 0.813 * u);
-                    int b = (int)(1.164 * y + 2.017 * v);
+                    int r = (int)(1.164 * y + 1.596 * v);
+                    int g = (int)(1.164 * y - 0.392 * u - 0.813 * v);
+                    int b = (int)(1.164 * y + 2.017 * u);
 
                     r = Math.Clamp(r, 0, 255);
                     g = Math.Clamp(g, 0, 255);

@@ -76,7 +76,7 @@ public class StuDiscipline
         if ((DateTime.Now - AllowBeginTime).TotalSeconds > RunTimeSpan || !IsInited)
             return (false, new List<ObjectDetectionResult>());
 
-        if (!_inferenceGate.Wait(0))                                       // 无需改动已有业务代码，直接跳过本帧
+        if (!_inferenceGate.Wait(0))                                       // 直接跳过本帧
             return (false, new List<ObjectDetectionResult>());
         try
         {
@@ -97,7 +97,7 @@ public class StuDiscipline
             ResultStuResult = 0;
             return (false, new());
         }
-        if (!_inferenceGate.Wait(0))                                       // 无需改动已有业务代码，直接跳过本帧
+        if (!_inferenceGate.Wait(0))                                       // 直接跳过本帧
             return (false, new());
         try
         {
@@ -152,7 +152,7 @@ public class StuDiscipline
     {
         if (!IsInited)
             return (false, new List<ObjectDetectionResult>());
-        if (!_inferenceGate.Wait(0))                                       // 无需改动已有业务代码，直接跳过本帧
+        if (!_inferenceGate.Wait(0))                                       // 直接跳过本帧
             return (false, new List<ObjectDetectionResult>());
 
         try
@@ -188,8 +188,8 @@ public class StuDiscipline
         _engine = new StuDisciplineEngine();
         if (!_engine.IsSuported(HardwareCapability.CPU)) return;
       
-        string varDamoYoloPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "damoyolo_head_ov.xml");
-        IsInited = _engine.Init(varDamoYoloPath);
+        string damoYoloPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Config.ModelXmlPath);
+        IsInited = _engine.Init(damoYoloPath);
     }
 
     public void Dispose()

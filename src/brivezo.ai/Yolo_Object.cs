@@ -63,7 +63,7 @@ public class Yolo_Object
     {
         if ((DateTime.Now - AllowBeginTime).TotalSeconds > RunTimeSpan || !IsInited)
             return (false, new List<ObjectDetectionResult>());
-        if (!_inferenceGate.Wait(0))                                       // 无需改动已有业务代码，直接跳过本帧
+        if (!_inferenceGate.Wait(0))                                       // 直接跳过本帧
             return (false, new List<ObjectDetectionResult>());
         try
         {
@@ -80,7 +80,7 @@ public class Yolo_Object
 
     public (bool, List<ObjectDetectionResult>) ToDetByBgra(byte[] img, int width, int height)
     {
-        if (!_inferenceGate.Wait(0))                                       // 无需改动已有业务代码，直接跳过本帧
+        if (!_inferenceGate.Wait(0))                                       // 直接跳过本帧
             return (false, new List<ObjectDetectionResult>());
 
         try

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using static System.Runtime.CompilerServices.RuntimeHelpers;
 
 namespace brivezo.utils
 {
@@ -65,7 +64,7 @@ namespace brivezo.utils
                         throw new InvalidOperationException($"图片 {imagePaths[i]} 缩放失败。");
 
                     // 绘制到指定位置
-                    canvas.DrawBitmap(resized, 0, (float)currentY);
+                    canvas.DrawBitmap(resized, 0, currentY);
                     currentY += scaledHeights[i];
                 }
 
@@ -163,9 +162,7 @@ namespace brivezo.utils
                 }
 
                 // 编码为 GIF
-                var encoder = new GifEncoder
-                {
-                };
+                var encoder = new GifEncoder();
 
                 baseImage.Save(outputStream, encoder);
                 // 获取数据

@@ -38,7 +38,6 @@ namespace brivezo.utils
 
         public static string ToZIPFile()
         {
-            string? LogPath = LogHelper.LogPath;
             string tempDir = Path.Combine(LogPath, DateTime.Now.ToString("yyyyMMddHHmmss")+"_tmp");
             if (!Directory.Exists(tempDir))
                 Directory.CreateDirectory(tempDir);

@@ -63,7 +63,7 @@ namespace brivezo.utils
 
                 string putUrl = prefetchResult.data.put_url;
                 string objectKey = prefetchResult.data.object_key;
-                string bucket_name = prefetchResult.data.bucket_name;
+                string bucketName = prefetchResult.data.bucket_name;
 
                 // ========== 第2步：上传文件 ==========
                 using var fileStream = File.OpenRead(filePath);
@@ -85,7 +85,7 @@ namespace brivezo.utils
                     service,
                     timestamp,
                     object_key = objectKey,
-                    bucket_name = bucket_name,
+                    bucket_name = bucketName,
                     contact_phone = contactPhone,
                     issue_type = issueType,
                     description,

@@ -29,7 +29,7 @@ public class Monitor : IDisposable
     public Monitor()
     {
         _detector = new HeadDetectorYOLO26();
-        _tracker = new ByteTracker(0.45f, 0.1f, 0.8f, 25, 30);
+        _tracker = new ByteTracker(Config.TrackThresh, Config.MinConf, Config.MatchThresh, Config.TrackBuffer, Config.FrameRate);
         _analyzer = new MovementAnalyzer();
     }
 
@@ -51,7 +51,7 @@ public class Monitor : IDisposable
 
         // --- Detect ---
         List<Detection> detections;
-        if (_frameCount % 2 == 1)
+        if (_frameCount % Config.DetectEveryN == 1)
         {
             detections = _detector.Detect(request);
             _cachedDetections = detections;

@@ -33,11 +33,11 @@ public class MovementAnalyzer
         float? areaRatio = null, int? stableFrames = null,
         int? maxDisappeared = null)
     {
-        _thresholdRatio = thresholdRatio ?? 0.6f;
-        _thresholdMin = thresholdMin ?? 15.0f;
-        _areaRatio = areaRatio ?? 0.5f;
-        _stableFrames = stableFrames ?? 60;
-        _maxDisappeared = maxDisappeared ?? 60;
+        _thresholdRatio = thresholdRatio ?? Config.MoveThresholdRatio;
+        _thresholdMin = thresholdMin ?? Config.MoveThresholdMin;
+        _areaRatio = areaRatio ?? Config.AreaChangeRatio;
+        _stableFrames = stableFrames ?? Config.StableFrames;
+        _maxDisappeared = maxDisappeared ?? Config.MaxDisappeared;
     }
 
     // =========== Analyze ===========
