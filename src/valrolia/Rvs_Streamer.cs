@@ -930,7 +930,7 @@ namespace valrolia
             // 设置第一个码流的属性
             _RVS_STREAMER_CAMERASTREAM_INFO = new ST_RVS_STREAMER_CAMERASTREAM_INFO
             {
-                enVideoType = 2,	    //  EN_RVS_STREAMER_VIDEO_TYPE 类型
+                enVideoType = (uint)EN_RVS_STREAMER_VIDEO_TYPE.E_RVS_STREAMER_VIDEO_TYPE_H264,
                 uiHeight = height,		//  480
                 uiWidth =  width,			//  640
             };
@@ -954,7 +954,7 @@ namespace valrolia
             // 设置麦克风的属性
             _RVS_STREAMER_MIC_INFO = new ST_RVS_STREAMER_MIC_INFO
             {
-                enAudioType = 1,    //  EN_RVS_STREAMER_AUDIO_TYPE 数据格式 
+                enAudioType = (uint)EN_RVS_STREAMER_AUDIO_TYPE.E_RVS_STREAMER_AUDIO_TYPE_AAC,
                 uiSampleRate = 8000,
                 uiChannel = 1,               // single 
                 uiDepth = 16                 // 16 或者 8
