@@ -330,7 +330,7 @@ namespace valrolia
         public static extern int Rvs_Streamer_Media_SetCameraStreamCount(int iCamId, uint uiStreamCount);
 
         // 设置摄像机的性能
-        [DllImport(RvsStreamName)]
+        [DllImport(RvsStreamName, CallingConvention = CallingConvention.Cdecl)]
         public static extern int Rvs_Streamer_Media_SetCameraCapacity(uint uiCameraId, ref ST_RVS_CAMERA_CAPACITY pstCameraCapacity);
 
         public struct ST_RVS_CAMERA_CAPACITY
