@@ -1,3 +1,4 @@
+using System.Reflection;
 using AIAbstractions;
 using Plugin.StuDiscipline;
 using Plugin.StuDiscipline.ByteTrack;
@@ -118,6 +119,12 @@ public class StuDisciplineEngineTests
         var (none, empty) = await engine.PredictAsync(new PredictionRequest { SKImg = Frames.Bitmap(320, 240, 0, 0, 0) });
         Assert.False(none);
         Assert.Empty(empty);
+
+        var monitor = typeof(StuDisciplineEngine).GetField("_monitor", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var previous = monitor.GetValue(engine);
+        Assert.True(engine.Init(HeadModel));              // a second Init (another model) frees the first one
+        Assert.NotSame(previous, monitor.GetValue(engine));
+        Assert.True((bool)typeof(Plugin.StuDiscipline.Monitor).GetField("_disposed", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(previous)!);
     }
 
     [Fact]
@@ -174,6 +181,10 @@ public class TrackingRulesTests
         Assert.Empty(tracker.Update(Det(104, 0.3f)));               // removed: a low score cannot bring it back
         Assert.Empty(tracker.Update(Det(104, 0.9f)));               // a new track, confirmed on its second frame
         Assert.NotEqual(id, Assert.Single(tracker.Update(Det(104, 0.9f))).Id);
+
+        for (int i = 0; i < 1200; i++) tracker.Update(Det(i % 2 == 0 ? 10 : 300, 0.9f));   // a new unconfirmed track each frame, removed the next
+        var removed = (List<STrack>)typeof(ByteTracker).GetField("_removedTracks", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tracker)!;
+        Assert.InRange(removed.Count, 1, 1000);
     }
 
     static Dictionary<int, TrackOutput> One(float x1, float y1, float x2, float y2) =>

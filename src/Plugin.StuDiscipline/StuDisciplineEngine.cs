@@ -46,7 +46,9 @@ public class StuDisciplineEngine : IAIObjectEngine, IDisposable, IStuDisciplineE
             return false;
         }
 
+        var previous = _monitor;
         _monitor = new Monitor(modelPath);
+        previous?.Dispose(); // 再次 Init（如切换模型）时释放上一个模型
         _monitor.Warmup(); // 预热推理引擎
         return _init = true;
     }

@@ -220,6 +220,8 @@ public class ByteTracker
         _lostTracks.AddRange(missedTracks);
         _lostTracks.RemoveAll(t => _removedTracks.Contains(t));
         _removedTracks.AddRange(removedStracks);
+        if (_removedTracks.Count > 1000)   // 只保留最近移除的1000个，防止无限增长
+            _removedTracks.RemoveRange(0, _removedTracks.Count - 1000);
 
         // 移除重复的Track
         RemoveDuplicateStracks(_activeTracks, _lostTracks);
