@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
@@ -17,6 +18,13 @@ namespace Tests;
 
 public class UiTestApp : Application
 {
+    public static readonly ClassicDesktopStyleApplicationLifetime Desktop = new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+    public override void RegisterServices()
+    {
+        ApplicationLifetime = Desktop;                  // no main window unless a test sets one
+        base.RegisterServices();
+    }
+
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<UiTestApp>()
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
@@ -63,6 +71,26 @@ public class UiKitTests
 
         host.Items.Clear();
         await WaitFor(() => !window.IsVisible);
+
+        var main = new Window();                        // with a main window: each new toast window subscribes to its close once
+        main.Show();
+        UiTestApp.Desktop.MainWindow = main;
+        try
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                NotificationManager.Info("again");
+                host.Items.Clear();
+                await WaitFor(() => typeof(NotificationHost).GetField("_window", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(host) == null);
+            }
+            var closed = (Delegate)typeof(TopLevel).GetField("Closed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(main)!;
+            Assert.Single(closed.GetInvocationList(), d => d.Method.Name == "OnMainWindowClosed");
+        }
+        finally
+        {
+            UiTestApp.Desktop.MainWindow = null;
+            main.Close();
+        }
     });
 
     [Fact]
@@ -76,7 +104,7 @@ public class UiKitTests
         Assert.Equal(new PixelPoint(100 + 1920 - 360 - 20, 60), At(NotificationPosition.TopRight));
         Assert.Equal(new PixelPoint(120, 50 + 1080 - 200 - 10), At(NotificationPosition.BottomLeft));
         Assert.Equal(new PixelPoint(100 + 1920 - 360 - 20, 50 + 1080 - 200 - 10), At(NotificationPosition.BottomRight));
-        Assert.Equal(new PixelPoint(100 + 960 - 180 - 20, 60), At(NotificationPosition.TopCenter));
+        Assert.Equal(new PixelPoint(100 + 960 - 180, 60), At(NotificationPosition.TopCenter));   // centred: OffsetX does not shift it
     }
 
     [Fact]
@@ -110,10 +138,16 @@ public class UiKitTests
     {
         var window = new Window { Content = control, Width = w, Height = h, Background = Brushes.White };
         window.Show();
-        Dispatcher.UIThread.RunJobs();
-        var frame = window.CaptureRenderedFrame()!;
+        var bmp = Capture(window);
         window.Content = null;
         window.Close();
+        return bmp;
+    }
+
+    static WriteableBitmap Capture(Window window)
+    {
+        Dispatcher.UIThread.RunJobs();
+        var frame = window.CaptureRenderedFrame()!;
         using var stream = new MemoryStream();
         frame.Save(stream);
         stream.Position = 0;
@@ -129,7 +163,7 @@ public class UiKitTests
     static bool IsBlue(uint bgra) => (bgra & 0xFF) > 200 && ((bgra >> 8) & 0xFF) < 60 && ((bgra >> 16) & 0xFF) < 60;
 
     [Fact]
-    public Task AIImage_DrawsBoxesAtNormalizedPlace() => Ui(() =>
+    public Task AIImage_DrawsBoxesAtNormalizedPlace() => Ui(async () =>
     {
         var image = new AIImage
         {
@@ -142,7 +176,19 @@ public class UiKitTests
         Assert.True(IsBlue(Pixel(bmp, 250, 150)));      // bottom edge at y = 0.75 * 200
         Assert.False(IsBlue(Pixel(bmp, 250, 130)));     // inside, not filled
         Assert.False(IsBlue(Pixel(bmp, 100, 50)));      // outside
-        return Task.CompletedTask;
+
+        var live = new AIImage { ShowFps = false, SmoothingFactor = 0 };
+        var window = new Window { Content = live, Width = 100, Height = 100, Background = Brushes.White };
+        window.Show();
+        DetectionResult At(float x) => new() { Label = "face", Confidence = 1, X = x, Y = 0.1f, Width = 0.2f, Height = 0.4f };
+        live.DetectionResults = new() { At(0.1f) };
+        Assert.True(IsBlue(Pixel(Capture(window), 10, 30)));
+        live.DetectionResults = new() { At(0.6f) };     // within 33 ms of the last redraw, and nothing after it
+        await Task.Delay(100);
+        var last = Capture(window);
+        window.Close();
+        Assert.True(IsBlue(Pixel(last, 60, 30)));
+        Assert.False(IsBlue(Pixel(last, 10, 30)));
     });
 
     [Fact]

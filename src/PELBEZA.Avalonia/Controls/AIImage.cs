@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
+using Avalonia.Threading;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -75,6 +76,7 @@ public class AIImage : Control
     // 渲染节流：ThrottledRedraw
     private long _lastRenderTimestamp;
     private const double MinRenderIntervalMs = 33; // ≈30 FPS 上限
+    private bool _redrawPending;
 
     // 绘制样式（静态复用，避免每帧创建 Pen/Brush）
     private static readonly Pen BoxPen = new(Brushes.Blue, 2);
@@ -128,6 +130,17 @@ public class AIImage : Control
         {
             sender._lastRenderTimestamp = now;
             sender.InvalidateVisual();
+        }
+        else if (!sender._redrawPending)
+        {
+            // 节流期内的更新：到期后补一次重绘，保证最后一次结果会被画出
+            sender._redrawPending = true;
+            DispatcherTimer.RunOnce(() =>
+            {
+                sender._redrawPending = false;
+                sender._lastRenderTimestamp = Stopwatch.GetTimestamp();
+                sender.InvalidateVisual();
+            }, TimeSpan.FromMilliseconds(MinRenderIntervalMs - elapsed));
         }
     }
 

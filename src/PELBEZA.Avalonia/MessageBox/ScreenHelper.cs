@@ -37,7 +37,7 @@ public static class ScreenHelper
                 break;
             
             case NotificationPosition.TopCenter:
-                x = workArea.X + (workArea.Width / 2) - ((int)options.Width / 2) - options.OffsetX;
+                x = workArea.X + (workArea.Width / 2) - ((int)options.Width / 2);
                 y = workArea.Y + options.OffsetY;
                 break;
 

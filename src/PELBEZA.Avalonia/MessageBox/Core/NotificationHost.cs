@@ -103,6 +103,7 @@ public class NotificationHost
         var mainWindow = desktop.MainWindow ?? (desktop.Windows.Count > 0 ? desktop.Windows[0] : null);
         if (mainWindow is null || mainWindow == _window) return;
 
+        mainWindow.Closed -= OnMainWindowClosed; // 通知窗口每次重建都会来这里，只订阅一次
         mainWindow.Closed += OnMainWindowClosed;
     }
 
