@@ -81,6 +81,10 @@ public class UtilsTests
         Assert.Equal(SKColors.Red, merged.GetPixel(100, 50));
         Assert.Equal(SKColors.Lime, merged.GetPixel(100, 200));
         Assert.Equal(SKColors.Blue, merged.GetPixel(100, 310));
+
+        var notImage = Path.Combine(dir, "notes.png");
+        File.WriteAllText(notImage, "not a picture");
+        Assert.ThrowsAny<Exception>(() => ImageHelper.MergeImagesVertically(new[] { paths[0], notImage }, Path.Combine(dir, "failed.png")));
     }
 
     [Fact]
@@ -98,6 +102,11 @@ public class UtilsTests
         Assert.Equal((64, 48), (image.Width, image.Height));
         Assert.All(image.Frames, f => Assert.Equal(25, f.Metadata.GetGifMetadata().FrameDelay));
         Assert.Null(helper.CreateGifFromBytes("", 25));
+
+        helper.WriteImage(new byte[] { 1, 2, 3 });                       // a broken frame fails its own batch only
+        Assert.Null(helper.CreateGifFromBytes("", 25));
+        helper.WriteImage(Encode(16, 16, SKColors.Red, SKEncodedImageFormat.Jpeg));
+        Assert.Single(SixLabors.ImageSharp.Image.Load(helper.CreateGifFromBytes("", 25)).Frames);
     }
 
     [Fact]

@@ -24,13 +24,14 @@ namespace brivezo.utils
             SKEncodedImageFormat outputFormat = SKEncodedImageFormat.Jpeg,
             int jpegQuality = 90)
         {
+            List<SKBitmap>? bitmaps = null;
             try
             {
                 if (imagePaths == null || imagePaths.Length == 0)
                     throw new ArgumentException("至少需要一张图片。");
 
                 // 1. 加载并收集位图
-                var bitmaps = imagePaths.Select(p => SKBitmap.Decode(p)).ToList();
+                bitmaps = imagePaths.Select(p => SKBitmap.Decode(p)).ToList();
                 if (bitmaps == null)
                     return;
 
@@ -77,7 +78,12 @@ namespace brivezo.utils
             }
             catch (Exception ex)
             {
-                LogHelper.LogError(ex.StackTrace, null, "MergeImagesVertically");
+                LogHelper.LogError(ex.Message, ex, "MergeImagesVertically");
+                throw;
+            }
+            finally
+            {
+                bitmaps?.ForEach(bmp => bmp?.Dispose());
             }
         }
 
@@ -171,7 +177,8 @@ namespace brivezo.utils
             }
             catch (Exception ex)
             {
-                LogHelper.LogError(ex.StackTrace, null, "CreateGifFromBytes");
+                LogHelper.LogError(ex.Message, ex, "CreateGifFromBytes");
+                imageDataList.Clear(); // 失败的批次不留给下一次
                 return null;
             }
         }
