@@ -64,16 +64,22 @@ public class AiHostTests
         var engine = Assert.Single(manager.LoadPlugins(folder));
         Assert.Equal("StuDisciplineEngine", engine.EngineName);
         Assert.Same(engine, manager.SelectEngine(HardwareCapability.CPU));
+        var contexts = (List<System.Runtime.Loader.AssemblyLoadContext>)typeof(PluginObjectManager)
+            .GetField("_loadContexts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(manager)!;
+        Assert.Contains(contexts, c => c.Name == "Plugin.StuDiscipline.dll");
+        Assert.DoesNotContain(contexts, c => c.Name == "notes.dll");   // a dll that fails to load keeps no context
     }
 
     [Fact]
     public void Yolo_DetectsBrightSquareFromBgraAndYuvUntilTimeIsUp()
     {
         TestModels.Yolo26(Path.Combine(AppContext.BaseDirectory, "yolo26n.xml"));
+        using var frame = Frames.Bitmap(320, 240, 200, 40, 60);
+        Assert.False(new Yolo_Object().ToDetByBgra(Repo.Bgra(frame), 320, 240).Item1);   // before Create
         var yolo = Yolo_Object.Instance;
+        yolo.AllowBeginTime = DateTime.Now;
         yolo.Create();
         Assert.True(yolo.IsInited);
-        using var frame = Frames.Bitmap(320, 240, 200, 40, 60);
 
         foreach (var (found, boxes) in new[] { yolo.ToDetByBgra(Repo.Bgra(frame), 320, 240), yolo.ToDetByYUV(Repo.I420(frame), 320, 240) })
         {
@@ -90,6 +96,7 @@ public class AiHostTests
         var (late, none) = yolo.ToDetByYUV(Repo.I420(frame), 320, 240);
         Assert.False(late);
         Assert.Empty(none);
+        Assert.False(yolo.ToDetByBgra(Repo.Bgra(frame), 320, 240).Item1);
     }
 
     static void AssertMessiFace(List<ObjectDetectionResult> faces)
@@ -154,6 +161,8 @@ public class AiHostTests
         using (var frame = Frames.Bitmap(320, 240, x + 30, 100, 40))
             Assert.False(check.ProcessFrameByYuv(Repo.I420(frame), 320, 240).Item1);
         Assert.Equal(0, check.ResultStuResult);
+        using (var frame = Frames.Bitmap(320, 240, x, 100, 40))
+            Assert.False(check.ToDetByBgra(Repo.Bgra(frame), 320, 240).Item1);   // the window is over for BGRA too
         check.Dispose();
 
         check.AllowBeginTime = DateTime.Now;                            // disposed: no engine to run on

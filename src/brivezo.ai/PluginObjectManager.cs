@@ -27,10 +27,11 @@ public class PluginObjectManager:IDisposable
 
         foreach (var dll in Directory.GetFiles(pluginDirectory, "*.dll"))
         {
+            AssemblyLoadContext? alc = null;
             try
             {
                 // 为每个插件 DLL 创建一个隔离的 AssemblyLoadContext，支持卸载和依赖隔离
-                var alc = new AssemblyLoadContext(Path.GetFileName(dll), isCollectible: true);
+                alc = new AssemblyLoadContext(Path.GetFileName(dll), isCollectible: true);
                 _loadContexts.Add(alc);
 
                 // 可选：设置依赖解析（让插件自己的依赖先从自己的目录加载）
@@ -77,6 +78,9 @@ public class PluginObjectManager:IDisposable
             catch (Exception ex)
             {
                 Console.WriteLine($"加载失败 {dll}: {ex.Message}");
+                // 加载失败且没有留下引擎的插件，不保留其加载上下文
+                if (alc != null && !_engines.Any(e => AssemblyLoadContext.GetLoadContext(e.GetType().Assembly) == alc) && _loadContexts.Remove(alc))
+                    alc.Unload();
             }
         }
 

@@ -150,7 +150,7 @@ public class StuDiscipline
 
     public (bool, List<ObjectDetectionResult>) ToDetByBgra(byte[] img, int width, int height)
     {
-        if (!IsInited)
+        if ((DateTime.Now - AllowBeginTime).TotalSeconds > RunTimeSpan || !IsInited)
             return (false, new List<ObjectDetectionResult>());
         if (!_inferenceGate.Wait(0))                                       // 直接跳过本帧
             return (false, new List<ObjectDetectionResult>());

@@ -80,6 +80,8 @@ public class Yolo_Object
 
     public (bool, List<ObjectDetectionResult>) ToDetByBgra(byte[] img, int width, int height)
     {
+        if ((DateTime.Now - AllowBeginTime).TotalSeconds > RunTimeSpan || !IsInited)
+            return (false, new List<ObjectDetectionResult>());
         if (!_inferenceGate.Wait(0))                                       // 直接跳过本帧
             return (false, new List<ObjectDetectionResult>());
 

@@ -35,16 +35,18 @@ public sealed class HeadDetectorYOLO26 : IDisposable
 
         //ensure onnx or openvino
         bool can_openvino = CanRunOpenVino();
+        AIAbstractions.IAIObjectEngine engine;
         if (can_openvino)
         {
-            _aiObjectEngine = new OpenVinoEngine_Object();
-            _aiObjectEngine.Init("head.xml");
+            engine = new OpenVinoEngine_Object();
+            engine.Init("head.xml");
         }
         else
         {
-            _aiObjectEngine = new OnnxRuntimeEngine_Object();
-            _aiObjectEngine.Init("head.onnx");
+            engine = new OnnxRuntimeEngine_Object();
+            engine.Init("head.onnx");
         }
+        _aiObjectEngine = engine; // Init 抛出异常时不记下，下次 Detect 重新初始化
     }
 
     public void Warmup()
