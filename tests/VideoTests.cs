@@ -36,6 +36,8 @@ public class VideoTests
         Assert.False(key);
 
         Assert.Equal((null, 0), encoder.EncodeFrame_Sync(new byte[100]));
+        encoder.Flush();                                                     // end of stream: the encoder takes no more frames
+        Assert.Equal((null, 0), encoder.EncodeFrame_Sync(frames[4]));
         Assert.ThrowsAny<Exception>(() => new H264Encoder(161, 121, 10));    // x264 opens no odd size
     }
 
@@ -110,8 +112,7 @@ public class VideoTests
         Assert.True(SpinWait.SpinUntil(() => { lock (frames) return frames.Count >= 2; }, 3000));
         lock (frames) Assert.All(frames, f => Assert.Equal((640 * 480 * 2, 640, 480), f));
 
-        camera.StopAsync();
-        await Task.Delay(200);
+        await camera.StopAsync();                                    // once stopped, no frame comes
         int count;
         lock (frames) count = frames.Count;
         await Task.Delay(200);
@@ -207,12 +208,27 @@ public class VideoTests
         Assert.Equal(128, frame[u + (h / 2 - 1) * (w / 2) + 7]);
         Assert.Equal(128, frame[v + 0]);
 
-        // a red logo stays red: its V (284) is clamped, not wrapped to green
+        // a red logo stays red: its V is at the top of the range
         using var red = new SKBitmap(4, 4, SKColorType.Rgba8888, SKAlphaType.Unpremul);
         red.Erase(SKColors.Red);
         using var redPng = red.Encode(SKEncodedImageFormat.Png, 100);
         frame = I420(w, h, 50, 128, 128);
         WatermarkLoaderSkia.AddWaterMarkI420(frame, w, h, WatermarkLoaderSkia.LoadFromFile(redPng.AsStream()));
         Assert.True(frame[v + (h - 12 - 4) / 2 * (w / 2) + 6] > 200, "red logo carries red chroma");
+
+        // chroma in the decoders' YCbCr scale: green is Cb 43, Cr 21
+        using var green = new SKBitmap(2, 2, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+        green.Erase(SKColors.Lime);
+        using var greenPng = green.Encode(SKEncodedImageFormat.Png, 100);
+        var greenMark = WatermarkLoaderSkia.LoadFromFile(greenPng.AsStream()).Yuv420Buffer;
+        Assert.Equal((43, 21), (greenMark[4], greenMark[5]));
+
+        // a half-transparent logo blends each chroma sample once, like its luma
+        using var glass = new SKBitmap(4, 4, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+        glass.Erase(SKColors.Blue.WithAlpha(128));
+        using var glassPng = glass.Encode(SKEncodedImageFormat.Png, 100);
+        frame = I420(w, h, 50, 128, 128);
+        WatermarkLoaderSkia.AddWaterMarkI420(frame, w, h, WatermarkLoaderSkia.LoadFromFile(glassPng.AsStream()));
+        Assert.InRange(frame[u + (h - 12 - 4) / 2 * (w / 2) + 6], 189, 192);   // 128 + (255 - 128) / 2
     }
 }

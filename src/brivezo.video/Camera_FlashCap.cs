@@ -114,7 +114,7 @@ public class Camera_FlashCap
         return true;
     }
 
-    public async void StopAsync()
+    public async Task StopAsync()
     {
         var tempCaptureDevice = captureDevice; // 保存引用
         if (tempCaptureDevice != null)

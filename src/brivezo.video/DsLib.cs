@@ -30,9 +30,11 @@ namespace brivezo.video
         {
             Dispose();
 
+            DsDevice[] devices = [];
             try
             {
-                DsDevice selectedDevice = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice).ToList().Where((x) => x.Name.Contains(cameraName)).FirstOrDefault();
+                devices = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
+                DsDevice selectedDevice = devices.ToList().Where((x) => x.Name.Contains(cameraName)).FirstOrDefault();
                 Guid baseFilterGuid = typeof(IBaseFilter).GUID;
                 selectedDevice!.Mon.BindToObject(null!, null!, ref baseFilterGuid, out object filterObj);
                 cameraFilter = (IBaseFilter)filterObj;
@@ -47,6 +49,10 @@ namespace brivezo.video
                 utils.LogHelper.LogError($"初始化摄像头失败: {ex.Message}");
                 // 清理资源
                 Dispose();
+            }
+            finally
+            {
+                foreach (DsDevice device in devices) device.Dispose(); // 枚举出的设备各持有一个 COM moniker
             }
         }
 

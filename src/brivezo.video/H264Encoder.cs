@@ -181,7 +181,7 @@ namespace brivezo.video
                     {
                         // 强制关键帧，仅在调用方请求时修改
                         frame->pict_type = AVPictureType.AV_PICTURE_TYPE_I;
-                        frame->flags = 1;
+                        frame->flags = ffmpeg.AV_FRAME_FLAG_KEY;
                     }
                 }
 
@@ -253,7 +253,7 @@ namespace brivezo.video
 
         public void Flush()
         {
-            EncodeFrame((byte[])null);
+            EncodeFrame((AVFrame*)null); // 空帧通知编码器结束，取出缓存的包
         }
         #endregion
 

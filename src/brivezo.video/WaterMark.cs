@@ -95,8 +95,8 @@ namespace brivezo.video
                             byte r = rgbaBuffer[index];
                             byte g = rgbaBuffer[index + 1];
                             byte b = rgbaBuffer[index + 2];
-                            uSum += (int)(-0.147 * r - 0.289 * g + 0.436 * b + 128);
-                            vSum += (int)(0.615 * r - 0.515 * g - 0.100 * b + 128);
+                            uSum += (int)(-0.169 * r - 0.331 * g + 0.5 * b + 128);
+                            vSum += (int)(0.5 * r - 0.419 * g - 0.081 * b + 128);
                         }
                     }
                     yuv420Buffer[yPlaneSize + y * uvPlaneWidth + x] = (byte)Math.Clamp(uSum / 4, 0, 255);
@@ -171,6 +171,10 @@ namespace brivezo.video
                     int bgY = buffer[bgYPos + i];
                     buffer[bgYPos + i] = (byte)((logoY * alpha >> 8) + bgY - (bgY * alpha >> 8));
 
+                    // 每个2x2块的UV只融合一次，透明度取块内平均
+                    if (((i | j) & 1) != 0) continue;
+                    int blockAlpha = (alpha + rgbaBuffer[alphaIndex + 4] + rgbaBuffer[alphaIndex + logoWidth * 4] + rgbaBuffer[alphaIndex + logoWidth * 4 + 4]) / 4;
+
                     // 计算UV平面坐标
                     int uvX = (startX + i) >> 1;
 
@@ -189,8 +193,8 @@ namespace brivezo.video
                     int bgV = buffer[finalbgVOffset];
 
                     // UV融合
-                    buffer[finalbgUOffset] = (byte)((fgU * alpha >> 8) + bgU - (bgU * alpha >> 8));
-                    buffer[finalbgVOffset] = (byte)((fgV * alpha >> 8) + bgV - (bgV * alpha >> 8));
+                    buffer[finalbgUOffset] = (byte)((fgU * blockAlpha >> 8) + bgU - (bgU * blockAlpha >> 8));
+                    buffer[finalbgVOffset] = (byte)((fgV * blockAlpha >> 8) + bgV - (bgV * blockAlpha >> 8));
                 }
             }
         }

@@ -10,7 +10,7 @@ public static class FilterCategory
     public static readonly Guid VideoInputDevice = new("860BB310-5D01-11d0-BD3B-00A0C911CE86");
 }
 
-public class DsDevice
+public class DsDevice : IDisposable
 {
     public string Name { get; }
     public IMoniker Mon { get; }
@@ -22,6 +22,11 @@ public class DsDevice
     }
 
     public static DsDevice[] GetDevicesOfCat(Guid filterCategory) => Array.Empty<DsDevice>();
+
+    public void Dispose()
+    {
+        if (Mon != null && Marshal.IsComObject(Mon)) Marshal.ReleaseComObject(Mon);
+    }
 }
 
 [ComImport, Guid("56a86895-0ad4-11ce-b03a-0020af0ba770"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
