@@ -208,27 +208,26 @@ public class VideoTests
         Assert.Equal(128, frame[u + (h / 2 - 1) * (w / 2) + 7]);
         Assert.Equal(128, frame[v + 0]);
 
+        static WaterLogoData Plain(int side, SKColor color)
+        {
+            using var bmp = new SKBitmap(side, side, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+            bmp.Erase(color);
+            using var png = bmp.Encode(SKEncodedImageFormat.Png, 100);
+            return WatermarkLoaderSkia.LoadFromFile(png.AsStream());
+        }
+
         // a red logo stays red: its V is at the top of the range
-        using var red = new SKBitmap(4, 4, SKColorType.Rgba8888, SKAlphaType.Unpremul);
-        red.Erase(SKColors.Red);
-        using var redPng = red.Encode(SKEncodedImageFormat.Png, 100);
         frame = I420(w, h, 50, 128, 128);
-        WatermarkLoaderSkia.AddWaterMarkI420(frame, w, h, WatermarkLoaderSkia.LoadFromFile(redPng.AsStream()));
+        WatermarkLoaderSkia.AddWaterMarkI420(frame, w, h, Plain(4, SKColors.Red));
         Assert.True(frame[v + (h - 12 - 4) / 2 * (w / 2) + 6] > 200, "red logo carries red chroma");
 
         // chroma in the decoders' YCbCr scale: green is Cb 43, Cr 21
-        using var green = new SKBitmap(2, 2, SKColorType.Rgba8888, SKAlphaType.Unpremul);
-        green.Erase(SKColors.Lime);
-        using var greenPng = green.Encode(SKEncodedImageFormat.Png, 100);
-        var greenMark = WatermarkLoaderSkia.LoadFromFile(greenPng.AsStream()).Yuv420Buffer;
+        var greenMark = Plain(2, SKColors.Lime).Yuv420Buffer;
         Assert.Equal((43, 21), (greenMark[4], greenMark[5]));
 
         // a half-transparent logo blends each chroma sample once, like its luma
-        using var glass = new SKBitmap(4, 4, SKColorType.Rgba8888, SKAlphaType.Unpremul);
-        glass.Erase(SKColors.Blue.WithAlpha(128));
-        using var glassPng = glass.Encode(SKEncodedImageFormat.Png, 100);
         frame = I420(w, h, 50, 128, 128);
-        WatermarkLoaderSkia.AddWaterMarkI420(frame, w, h, WatermarkLoaderSkia.LoadFromFile(glassPng.AsStream()));
+        WatermarkLoaderSkia.AddWaterMarkI420(frame, w, h, Plain(4, SKColors.Blue.WithAlpha(128)));
         Assert.InRange(frame[u + (h - 12 - 4) / 2 * (w / 2) + 6], 189, 192);   // 128 + (255 - 128) / 2
     }
 }
